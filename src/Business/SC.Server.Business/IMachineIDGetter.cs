@@ -1,0 +1,7 @@
+namespace SC.Server.Business.Licensing
+{
+    public interface IMachineIDGetter
+    {
+        string GetMachineID();
+    }
+}

@@ -1,0 +1,7 @@
+namespace SC.Server.Business.Licensing
+{
+    public interface IProductSeatCounter
+    {
+        int GetProductSeatCount(string productCode);
+    }
+}

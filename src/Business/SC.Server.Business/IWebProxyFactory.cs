@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace SC.Server.Business.WebApiClient
+{
+    public interface IWebProxyFactory
+    {
+        IWebProxy GetWebProxy();
+    }
+}

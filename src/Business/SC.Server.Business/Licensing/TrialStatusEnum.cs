@@ -1,0 +1,11 @@
+namespace SC.Server.Business.Licensing
+{
+    public enum TrialStatusEnum
+    {
+        Available, 
+        Active,
+        Expired,
+        Grace,
+        Unavailble
+    }
+}
