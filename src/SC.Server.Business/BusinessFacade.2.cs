@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Linq;
 using SC.Server.DataAccess;
 using SC.Server.Model;
 using SC.Common.Syslog;

@@ -10,7 +10,6 @@ using SC.Common;
 using SC.Common.LINQ2Log4Net;
 using SC.Server.Model;
 using SC.Server.DataAccess;
-using SC.Server.DataAccess.LinqQueries;
 
 namespace SC.Server.Business
 {

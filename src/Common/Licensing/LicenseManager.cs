@@ -4,14 +4,14 @@ using System.Linq;
 using System.Timers;
 using Ninject;
 using Ninject.Modules;
-using ILoggingService = DALRITRO.Common.ILoggingService;
-using Logger = DALRITRO.Common.Logger;
-using SCHelper = DALRITRO.Common.SCHelper;
-using DALRITRO.Server.DataAccess.Enums;
-using DALRITRO.Server.Model;
+using ILoggingService = SC.Common.ILoggingService;
+using Logger = SC.Common.Logger;
+using SCHelper = SC.Common.SCHelper;
+using SC.Server.DataAccess.Enums;
+using SC.Server.Model;
 using System.Data;
 
-namespace DALRITRO.Server.Business.Licensing
+namespace SC.Server.Business.Licensing
 {
   public class LicenseManager : IDisposable
   {

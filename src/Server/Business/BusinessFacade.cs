@@ -1,27 +1,23 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DALRITRO.Server.Model;
+using SC.Server.Model;
 using System.Xml.Serialization;
-using DALRITRO.Server.DataAccess;
+using SC.Server.DataAccess;
 using System.Xml.XPath;
 using System.Xml.Linq;
 using System.Net;
-using DALRITRO.Common;
-using DALRITRO.Common.XmlValidator;
+using SC.Common;
 using System.Transactions;
 using System.Security.Principal;
-using DALRITRO.Common.LINQ2Log4Net;
+using SC.Common.LINQ2Log4Net;
 using System.DirectoryServices;
 using System.Net.NetworkInformation;
 using System.DirectoryServices.AccountManagement;
-using DALRITRO.Common.GP;
 using Newtonsoft.Json;
-using System.Data.Linq;
 
-using DALRITRO.Server.Model.Notification;
 
-namespace DALRITRO.Server.Business
+namespace SC.Server.Business
 {
     /// <summary>
     /// Provide methods to deal with all admin operations except user logon.
@@ -211,7 +207,7 @@ namespace DALRITRO.Server.Business
                 {
                     switch (deploymentInfo.ClientList[i].ClientType)
                     {
-                        case DeploymentClientEnum.ByIPRange:
+                        case DeploymentClientEnum.IPRange:
                             if (!Common.Validation.IsValidIPAddress(
                                                 deploymentInfo.ClientList[i].BaseName))
                             {
@@ -225,7 +221,7 @@ namespace DALRITRO.Server.Business
                                                                       deploymentInfo.ClientList[i].ExtensionName));
                             }
                             break;
-                        case DeploymentClientEnum.ByIPSubnet:
+                        case DeploymentClientEnum.IP:
                             if (!Common.Validation.IsValidIPAddress(
                                                 deploymentInfo.ClientList[i].BaseName))
                             {
@@ -239,21 +235,21 @@ namespace DALRITRO.Server.Business
                                                                       deploymentInfo.ClientList[i].ExtensionName));
                             }
                             break;
-                        case DeploymentClientEnum.ByMachine:
+                        case DeploymentClientEnum.Hostname:
                             if (string.IsNullOrEmpty(deploymentInfo.ClientList[i].BaseName))
                             {
                                 throw new Exception(string.Format(GlobalStrings.ValidateEmpty_Message,
                                                                       "MachineName"));
                             }
                             break;
-                        case DeploymentClientEnum.ByUser:
+                        case DeploymentClientEnum.Domain:
                             if (string.IsNullOrEmpty(deploymentInfo.ClientList[i].BaseName))
                             {
                                 throw new Exception(string.Format(GlobalStrings.ValidateEmpty_Message,
                                                                         "DomainUser"));
                             }
                             break;
-                        case DeploymentClientEnum.ByClientGroup:
+                        case DeploymentClientEnum.Group:
                             if(string.IsNullOrEmpty(deploymentInfo.ClientList[i].BaseName) || !Guid.TryParse(deploymentInfo.ClientList[i].BaseName, out groupID))
                             {
                                 throw new Exception(string.Format(GlobalStrings.ValidateEmpty_Message,
@@ -270,7 +266,7 @@ namespace DALRITRO.Server.Business
                 {
                     switch (deploymentInfo.ExclusionClientList[i].ClientType)
                     {
-                        case DeploymentClientEnum.ByIPRange:
+                        case DeploymentClientEnum.IPRange:
                             if (!Common.Validation.IsValidIPAddress(
                                                 deploymentInfo.ExclusionClientList[i].BaseName))
                             {
@@ -284,7 +280,7 @@ namespace DALRITRO.Server.Business
                                                                       deploymentInfo.ExclusionClientList[i].ExtensionName));
                             }
                             break;
-                        case DeploymentClientEnum.ByIPSubnet:
+                        case DeploymentClientEnum.IP:
                             if (!Common.Validation.IsValidIPAddress(
                                                 deploymentInfo.ExclusionClientList[i].BaseName))
                             {
@@ -298,14 +294,14 @@ namespace DALRITRO.Server.Business
                                                                       deploymentInfo.ExclusionClientList[i].ExtensionName));
                             }
                             break;
-                        case DeploymentClientEnum.ByMachine:
+                        case DeploymentClientEnum.Hostname:
                             if (string.IsNullOrEmpty(deploymentInfo.ExclusionClientList[i].BaseName))
                             {
                                 throw new Exception(string.Format(GlobalStrings.ValidateEmpty_Message,
                                                                       "MachineName"));
                             }
                             break;
-                        case DeploymentClientEnum.ByUser:
+                        case DeploymentClientEnum.Domain:
                             if (string.IsNullOrEmpty(deploymentInfo.ExclusionClientList[i].BaseName))
                             {
                                 throw new Exception(string.Format(GlobalStrings.ValidateEmpty_Message,

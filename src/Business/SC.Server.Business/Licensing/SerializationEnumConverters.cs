@@ -128,7 +128,7 @@ namespace SC.Server.Business.Licensing
                 retEnum = KeyStatusEnum.Active;
             
             if (value.Equals("blacklisted", StringComparison.InvariantCultureIgnoreCase))
-                retEnum = KeyStatusEnum.BlackListed;
+                retEnum = KeyStatusEnum.Blacklisted;
             
             return retEnum;
         }
@@ -143,7 +143,7 @@ namespace SC.Server.Business.Licensing
                 case KeyStatusEnum.Active:
                     writer.WriteValue("active");
                     break;
-                case KeyStatusEnum.BlackListed:
+                case KeyStatusEnum.Blacklisted:
                     writer.WriteValue("blacklisted");
                     break;
             }

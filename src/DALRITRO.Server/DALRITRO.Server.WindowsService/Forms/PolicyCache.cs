@@ -4,11 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-using DALRITRO.Server.Model;
-using DALRITRO.Server.Business;
-using DALRITRO.Common;
+using SC.Server.Model;
+using SC.Server.Business;
+using SC.Common;
 
-namespace DALRITRO.Server.WindowsService
+namespace SC.Server.WindowsService
 {
     public class PolicyCache
     {

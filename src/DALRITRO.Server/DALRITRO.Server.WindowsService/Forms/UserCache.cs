@@ -3,10 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-using DALRITRO.Server.Model;
-using DALRITRO.Server.Business;
+using SC.Server.Model;
+using SC.Server.Business;
 
-namespace DALRITRO.Server.WindowsService
+namespace SC.Server.WindowsService
 {
     public class UserCache
     {
@@ -257,7 +257,7 @@ namespace DALRITRO.Server.WindowsService
             GroupRoleEnum role;
 
             if (userGroupRoleList.TryGetValue(userID, out role) &&
-                role == GroupRoleEnum.AllGroups)
+                role == GroupRoleEnum.Administrator)
                 return true;
             else
                 return false;
