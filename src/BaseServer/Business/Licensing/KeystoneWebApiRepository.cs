@@ -107,6 +107,7 @@ namespace SC.Server.Business.Licensing
                     this.token = TOKEN_PRODUCTION;
                     break;
             }
+            this.baseUrl = System.Configuration.ConfigurationManager.AppSettings["KeystoneBaseUrl"] ?? this.baseUrl;
             this.loggingService.Info("Keystone environment is {0}, base URL: {1}", keystoneEnvironment, baseUrl);
         }
 

@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using System.Linq;
+using SC.Server.Model;
+
+namespace SC.Server.DataAccess
+{
+    public static partial class AdvancedQueries
+    {
+        private static IQueryable<AdminLogInfo> FilterAdminLogs(ScDataContext ctx, AdminLogSearchFilter filter)
+        {
+            IQueryable<AdminLogInfo> logs = ctx.Set<AdminLogInfo>();
+            if (filter == null)
+            {
+                return logs;
+            }
+            if (!string.IsNullOrEmpty(filter.AdminUser))
+            {
+                logs = logs.Where(l => l.AdminUser == filter.AdminUser);
+            }
+            if (!string.IsNullOrEmpty(filter.EventCategory))
+            {
+                logs = logs.Where(l => l.EventCategory == filter.EventCategory);
+            }
+            if (filter.StartTime.HasValue)
+            {
+                logs = logs.Where(l => l.Time >= filter.StartTime.Value);
+            }
+            if (filter.EndTime.HasValue)
+            {
+                logs = logs.Where(l => l.Time <= filter.EndTime.Value);
+            }
+            return logs;
+        }
+
+        /// <summary>Page indexPage (from 1) of pageRows rows, sorted by sortBy ascending, or newest first when sortBy is null.</summary>
+        public static List<AdminLogInfo> GetAdminLogListByCondition(AdminLogSearchFilter filter, string sortBy, int indexPage, int pageRows)
+        {
+            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            {
+                List<AdminLogInfo> logs = FilterAdminLogs(ctx, filter).OrderByDescending(l => l.ID).ToList();
+                return Page(sortBy == null ? logs : Sort(logs, sortBy, false, "Time"), indexPage, pageRows);
+            }
+        }
+
+        public static int GetAdminLogCountByCondition(AdminLogSearchFilter filter)
+        {
+            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            {
+                return FilterAdminLogs(ctx, filter).Count();
+            }
+        }
+    }
+}
