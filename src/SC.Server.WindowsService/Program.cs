@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Runtime.InteropServices;
 using System.Threading;
 using SC.Common;
 using SC.Common.Syslog;
@@ -23,10 +24,13 @@ namespace SC.Server.WindowsService
         {
             Program service = new Program();
             ManualResetEvent stopped = new ManualResetEvent(false);
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
-            service.Start();
-            stopped.WaitOne();
+            Action<PosixSignalContext> onSignal = context => { context.Cancel = true; stopped.Set(); };
+            using (PosixSignalRegistration.Create(PosixSignal.SIGINT, onSignal))
+            using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, onSignal))
+            {
+                service.Start();
+                stopped.WaitOne();
+            }
             service.Stop();
         }
 
@@ -62,7 +66,11 @@ namespace SC.Server.WindowsService
             Logger.Instance.Info("Security server stopping.");
             foreach (Timer timer in timers)
             {
-                timer.Dispose();
+                using (ManualResetEvent done = new ManualResetEvent(false))
+                {
+                    timer.Dispose(done);
+                    done.WaitOne();
+                }
             }
             ClientCache.Current.SaveClientPolicyFile();
             licenseManager.Dispose();
