@@ -66,9 +66,8 @@ namespace SC.Common
             {
                 return false;
             }
-            SearchResultEntry user = Search(account.DistinguishedName, "(objectClass=*)", SearchScope.Base, "objectGUID", "memberOf").Single();
-            userID = GuidOf(user);
-            groupIDs = Values(user, "memberOf")
+            userID = GuidOf(account);
+            groupIDs = Values(account, "memberOf")
                 .Select(dn => GuidOf(Search(dn, "(objectClass=group)", SearchScope.Base, "objectGUID").Single())).ToArray();
             return true;
         }
@@ -184,7 +183,8 @@ namespace SC.Common
         }
 
         /// <summary>
-        /// Connects, finds the account's entry by sAMAccountName (DOMAIN\name) or userPrincipalName (name@domain) and binds as it.
+        /// Connects and binds as the account (DOMAIN\name or name@domain, as AD takes them), then reads its entry.
+        /// A directory that takes only a DN as the bind name (OpenLDAP) gets the DN of the entry found by that name.
         /// False if there is no such account or the password is wrong.
         /// </summary>
         private bool Open(string name, string pwd, out SearchResultEntry account)
@@ -204,12 +204,32 @@ namespace SC.Common
                     "defaultNamingContext", "configurationNamingContext", "namingContexts").Single();
                 baseDN = Value(root, "defaultNamingContext") ?? Value(root, "namingContexts");
                 configurationDN = Value(root, "configurationNamingContext") ?? "CN=Configuration," + baseDN;
-                account = string.IsNullOrEmpty(pwd) ? null : Search(baseDN, "(&(objectClass=user)" + NameFilter(name) + ")", SearchScope.Subtree).FirstOrDefault();
-                if (account != null)
+                if (!string.IsNullOrEmpty(pwd))
                 {
+                    string filter = "(&(objectClass=user)" + NameFilter(name) + ")";
                     connection.AuthType = AuthType.Basic;
-                    connection.Bind(new NetworkCredential(account.DistinguishedName, pwd));
-                    return true;
+                    try
+                    {
+                        connection.Bind(new NetworkCredential(name, pwd));
+                    }
+                    catch (DirectoryOperationException)
+                    {
+                        connection.AuthType = AuthType.Anonymous;
+                        connection.Bind(new NetworkCredential());
+                        SearchResultEntry entry = Search(baseDN, filter, SearchScope.Subtree, "cn").FirstOrDefault();
+                        if (entry == null)
+                        {
+                            Dispose();
+                            return false;
+                        }
+                        connection.AuthType = AuthType.Basic;
+                        connection.Bind(new NetworkCredential(entry.DistinguishedName, pwd));
+                    }
+                    account = Search(baseDN, filter, SearchScope.Subtree, "objectGUID", "memberOf").FirstOrDefault();
+                    if (account != null)
+                    {
+                        return true;
+                    }
                 }
             }
             catch (LdapException ex) when (ex.ErrorCode != InvalidCredentials)

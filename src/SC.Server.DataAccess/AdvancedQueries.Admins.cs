@@ -32,13 +32,19 @@ namespace SC.Server.DataAccess
             return logs;
         }
 
-        /// <summary>Page indexPage (from 1) of pageRows rows, sorted by sortBy ascending, or newest first when sortBy is null.</summary>
+        /// <summary>Page indexPage (from 1) of pageRows rows, sorted by sortBy ("Column" or "Column DESC"), or newest first when sortBy is null.</summary>
         public static List<AdminLogInfo> GetAdminLogListByCondition(AdminLogSearchFilter filter, string sortBy, int indexPage, int pageRows)
         {
             using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
             {
                 List<AdminLogInfo> logs = FilterAdminLogs(ctx, filter).OrderByDescending(l => l.ID).ToList();
-                return Page(sortBy == null ? logs : Sort(logs, sortBy, false, "Time"), indexPage, pageRows);
+                if (sortBy == null)
+                {
+                    return Page(logs, indexPage, pageRows);
+                }
+                string[] order = sortBy.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+                bool descend = order.Length > 1 && string.Equals(order[1], "DESC", System.StringComparison.OrdinalIgnoreCase);
+                return Page(Sort(logs, order.Length > 0 ? order[0] : null, descend, "Time"), indexPage, pageRows);
             }
         }
 

@@ -453,10 +453,11 @@ namespace SC.Server.DataAccess
             }
         }
 
-        /// <summary>SQLite has no size-limited edition.</summary>
+        /// <summary>Express is the local database attached from a file (AttachDbFilename), the sign DetachDatabase and
+        /// GetServerSystemStatus branch on. A SQLite connection string never has it, so SQLite takes the not-Express branch.</summary>
         public static bool IsExpressEdition()
         {
-            return false;
+            return ConnectionString.IndexOf("AttachDbFilename", StringComparison.OrdinalIgnoreCase) > -1;
         }
 
         /// <summary>Size of the database in bytes.</summary>

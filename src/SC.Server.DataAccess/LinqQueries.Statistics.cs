@@ -34,7 +34,7 @@ namespace SC.Server.DataAccess
 
         private static IQueryable<ThreatStatisticInfo> Top(IQueryable<IGrouping<string, ClientSecurityLogInfo>> groups, int top)
         {
-            return groups.Select(g => new ThreatStatisticInfo { Name = g.Key, Number = g.Count() }).OrderByDescending(s => s.Number).Take(top);
+            return groups.Select(g => new ThreatStatisticInfo { Name = g.Key, Number = g.Count() }).OrderByDescending(s => s.Number).ThenBy(s => s.Name).Take(top);
         }
 
         private static IQueryable<CommandToClientInfo> CommandsOfGroup(ScDataContext ctx, Guid groupID, bool withChildren)

@@ -2,11 +2,12 @@
 # Stands in for Active Directory: OpenLDAP's slapd serving the domain sc.test (NetBIOS SC) from seed.ldif on ldap://127.0.0.1:3890,
 # with Debian's schemas core, cosine, inetorgperson, nis and msuser. Installs slapd/ldap-utils if absent, builds a private config and
 # database under $SC_DIRECTORY_DIR (default /tmp/sc-directory), starts slapd and exits once it answers. Does nothing if it already answers.
+# The directory's administrator (the tests change the directory as it): cn=admin,dc=sc,dc=test / Admin#2024.
 set -e
 URL=ldap://127.0.0.1:3890
 HERE=$(cd "$(dirname "$0")" && pwd)
 DIR=${SC_DIRECTORY_DIR:-/tmp/sc-directory}
-answers() { ldapsearch -x -H "$URL" -b "" -s base namingContexts >/dev/null 2>&1; }
+answers() { ldapwhoami -x -H "$URL" -D cn=admin,dc=sc,dc=test -w 'Admin#2024' >/dev/null 2>&1; }
 
 if [ ! -x /usr/sbin/slapd ] || ! command -v ldapsearch >/dev/null; then
   echo "slapd slapd/no_configuration boolean true" | debconf-set-selections
@@ -39,6 +40,8 @@ modulepath /usr/lib/ldap
 moduleload back_mdb
 database mdb
 suffix "dc=sc,dc=test"
+rootdn "cn=admin,dc=sc,dc=test"
+rootpw Admin#2024
 directory $DIR/db
 maxsize 104857600
 index objectClass,sAMAccountName,userPrincipalName,objectGUID eq
