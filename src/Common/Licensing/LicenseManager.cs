@@ -842,7 +842,7 @@ namespace SC.Server.Business.Licensing
 
     public void SaveKeyAndRedeemProduct(string productCode, string licenseKey)
     {
-      var productInfo = GetProductLicenseInfo(productCode);
+      var productInfo = GetProductLicenseInfo(productCode, true);
       if (productInfo == null)
       {
         productInfo = new ProductLicenseInfo()
