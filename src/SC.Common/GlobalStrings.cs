@@ -33,9 +33,9 @@ namespace SC.Common
         public const string DefaultGroupCannotOperation_Message = "You cannot {0} a default group.";
         public const string GroupRemoved_Message = "The group \"{0}\" has been removed.";
         public const string GroupNotExsits_Message = "The group \"{0}\" does not exist.";
-        public const string AllClientsCannotMove_Message = "The group \"All Clients\" cannot be moved.";
+        public const string AllClientsCannotMove_Message = "Clients cannot be moved into the group \"All Clients\".";
         public const string ChildGroupInParent_Message = "The group \"{0}\" is already in the group \"{1}\".";
         public const string SameGroupName_Message = "A group named \"{0}\" already exists in \"{1}\".";
-        public const string ParentGroupInChild_Message = "The group \"{0}\" cannot be moved into its own subgroup \"{1}\".";
+        public const string ParentGroupInChild_Message = "The group \"{1}\" cannot be moved into its own subgroup \"{0}\".";
     }
 }
