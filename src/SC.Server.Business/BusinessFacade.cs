@@ -155,7 +155,7 @@ namespace SC.Server.Business
 
                     if (clientSecurityLogList[i].ClientID != client.x_ID)
                     {
-                        throw new ArgumentException(string.Format(GlobalStrings.ClientNotExist_Message, clientSecurityLogList[i].x_ID));
+                        throw new ArgumentException(string.Format(GlobalStrings.ClientNotExist_Message, clientSecurityLogList[i].ClientID));
                     }
 
                     #region

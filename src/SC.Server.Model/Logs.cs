@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
-using Newtonsoft.Json;
 
 namespace SC.Server.Model
 {
@@ -33,9 +32,6 @@ namespace SC.Server.Model
         public string PayloadUrl { get; set; }
         public string Event { get; set; }
         public string MBRWTraceID { get; set; }
-
-        [NotMapped, JsonIgnore]
-        public long x_ID { get { return ID; } }
     }
 
     /// <summary>Row of TBL_ClientSystemLog.</summary>

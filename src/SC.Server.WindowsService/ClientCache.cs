@@ -450,7 +450,7 @@ namespace SC.Server.WindowsService
                                             LastSeen = serverTime,
                                             NextExpectedCheckIn = DateTime.Now.AddMinutes(clientTime)
                                         };
-                    Facade.AddClientLastSeen(newClient);
+                    ClientLastAccessList.Add(Facade.AddClientLastSeen(newClient));
                 }
                 else
                 {
@@ -976,7 +976,7 @@ namespace SC.Server.WindowsService
                 var scan = scanClientStatisti.Find(inf => inf.Name == groupID.ToString());
                 var scanNumber = scan == null ? 0 : scan.Number;
                 var offlineNumber = off == null ? 0 : off.Number;
-                onlineNumber = ool == null ? 0 : ool.Number + scanNumber;
+                onlineNumber = (ool == null ? 0 : ool.Number) + scanNumber;
                 totalNumber = offlineNumber + onlineNumber;
                 
                 lock (syncRoot)

@@ -487,7 +487,7 @@ namespace SC.Server.Business
                     ValidateSystemLog(clientSystemLogList[i]);
                     if (clientSystemLogList[i].ClientID != clientID)
                     {
-                        throw new ArgumentException(String.Format(GlobalStrings.ClientNotExist_Message, clientSystemLogList[i].x_ID));
+                        throw new ArgumentException(String.Format(GlobalStrings.ClientNotExist_Message, clientSystemLogList[i].ClientID));
                     }
                     if (String.Compare(clientSystemLogList[i].LogonUser, "(null)", true) == 0)
                     {
