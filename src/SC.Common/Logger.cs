@@ -44,7 +44,7 @@ namespace SC.Common
             }
         }
 
-        private static string Format(string format, object[] args)
+        internal static string Format(string format, object[] args)
         {
             return args == null || args.Length == 0 ? format : string.Format(format, args);
         }

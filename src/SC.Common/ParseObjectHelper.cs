@@ -11,7 +11,7 @@ namespace SC.Common
         public static string XMLSerializeObject<T>(T obj)
         {
             XmlSerializer serializer = new XmlSerializer(obj.GetType());
-            XmlWriterSettings settings = new XmlWriterSettings { OmitXmlDeclaration = true, Encoding = new UTF8Encoding(false) };
+            XmlWriterSettings settings = new XmlWriterSettings { OmitXmlDeclaration = true };
             using (StringWriter text = new StringWriter())
             using (XmlWriter writer = XmlWriter.Create(text, settings))
             {

@@ -16,7 +16,7 @@ namespace SC.Common
             return ToNumber(ipB).CompareTo(ToNumber(ipA));
         }
 
-        private static uint ToNumber(string ip)
+        internal static uint ToNumber(string ip)
         {
             byte[] bytes = IPAddress.Parse(ip.Trim()).MapToIPv4().GetAddressBytes();
             return (uint)(bytes[0] << 24 | bytes[1] << 16 | bytes[2] << 8 | bytes[3]);
@@ -95,7 +95,7 @@ namespace SC.Common
         {
             if (isServiceTime)
             {
-                Logger.Instance.Info("[Service time {0:yyyy-MM-dd HH:mm}] {1}", DateTime.Now, args == null || args.Length == 0 ? format : string.Format(format, args));
+                Logger.Instance.Info("[Service time {0:yyyy-MM-dd HH:mm}] {1}", DateTime.Now, Logger.Format(format, args));
             }
             else
             {

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.RegularExpressions;
 
 namespace SC.Common
@@ -24,8 +23,7 @@ namespace SC.Common
             {
                 return false;
             }
-            byte[] bytes = IPAddress.Parse(mask).GetAddressBytes();
-            uint value = (uint)(bytes[0] << 24 | bytes[1] << 16 | bytes[2] << 8 | bytes[3]);
+            uint value = Utility.ToNumber(mask);
             uint inverted = ~value;
             return value != 0 && (inverted & (inverted + 1)) == 0;
         }

@@ -35,7 +35,7 @@ namespace SC.Server.DataAccess
         /// <summary>Page indexPage (from 1) of pageRows rows, sorted by sortBy ("Column" or "Column DESC"), or newest first when sortBy is null.</summary>
         public static List<AdminLogInfo> GetAdminLogListByCondition(AdminLogSearchFilter filter, string sortBy, int indexPage, int pageRows)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 List<AdminLogInfo> logs = FilterAdminLogs(ctx, filter).OrderByDescending(l => l.ID).ToList();
                 if (sortBy == null)
@@ -50,7 +50,7 @@ namespace SC.Server.DataAccess
 
         public static int GetAdminLogCountByCondition(AdminLogSearchFilter filter)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 return FilterAdminLogs(ctx, filter).Count();
             }

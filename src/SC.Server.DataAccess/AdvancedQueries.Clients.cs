@@ -10,8 +10,6 @@ namespace SC.Server.DataAccess
 {
     public static partial class AdvancedQueries
     {
-        private static readonly Guid AllClients = new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1");
-
         #region helpers
 
         /// <summary>Sorts by the property named sortBy (case-insensitive), or by defaultColumn when it names none.</summary>
@@ -53,7 +51,7 @@ namespace SC.Server.DataAccess
             {
                 return clients.ToList();
             }
-            if (filter.GroupID.HasValue && filter.GroupID.Value != AllClients)
+            if (filter.GroupID.HasValue && filter.GroupID.Value != LinqQueries.AllClients)
             {
                 clients = LinqQueries.ClientsOfGroup(ctx, filter.GroupID.Value, isAllGroups);
             }
@@ -125,7 +123,7 @@ namespace SC.Server.DataAccess
         private static IQueryable<ClientSecurityLogInfo> SecurityLogsOfGroup(ScDataContext ctx, ClientSecurityLogSearchFilter filter, string licenseType, bool isAllGroups)
         {
             IQueryable<ClientSecurityLogInfo> logs = ctx.Set<ClientSecurityLogInfo>();
-            if (filter.GroupID.Value != AllClients)
+            if (filter.GroupID.Value != LinqQueries.AllClients)
             {
                 List<Guid> clients = LinqQueries.ClientsOfGroup(ctx, filter.GroupID.Value, isAllGroups).Select(c => c.x_ID).ToList();
                 logs = logs.Where(l => clients.Contains(l.ClientID));
@@ -141,7 +139,7 @@ namespace SC.Server.DataAccess
 
         public static void RemoveClient(Guid clientID)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 LinqQueries.DeleteClients(ctx, new List<Guid> { clientID });
             }
@@ -150,7 +148,7 @@ namespace SC.Server.DataAccess
         /// <summary>Sorted by sortBy (host name when null); the rows numbered indexPage to pageRows (from 1), all rows when pageRows is not positive.</summary>
         public static List<ClientInfo> GetClientListByCondition(ClientSearchFilter filter, int criteriaCount, string sortBy, bool descend, int indexPage, int pageRows, bool isAllGroups)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 IEnumerable<ClientInfo> clients = Sort(FilterClients(ctx, filter, criteriaCount, isAllGroups), sortBy, descend, "HostName");
                 int first = Math.Max(indexPage, 1);
@@ -160,7 +158,7 @@ namespace SC.Server.DataAccess
 
         public static ClientStatusStatisticInfo GetClientCountByCondition(ClientSearchFilter filter, int criteriaCount, bool isAllGroups)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 List<ClientInfo> clients = FilterClients(ctx, filter, criteriaCount, isAllGroups);
                 return new ClientStatusStatisticInfo
@@ -175,7 +173,7 @@ namespace SC.Server.DataAccess
 
         public static List<ClientSystemLogInfo> GetClientSystemLogListByCondition(ClientSystemLogSearchFilter filter, Guid clientID)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 IQueryable<ClientSystemLogInfo> logs = ctx.Set<ClientSystemLogInfo>().Where(l => l.ClientID == clientID);
                 if (filter != null && filter.LogType.HasValue)
@@ -197,7 +195,7 @@ namespace SC.Server.DataAccess
         /// <summary>The security logs of filter.ClientID, newest first, of the products licenseType lists.</summary>
         public static List<ClientSecurityLogInfo> GetClientSecurityLogListByCondition(ClientSecurityLogSearchFilter filter, string licenseType)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 return FilterSecurityLogs(ctx.Set<ClientSecurityLogInfo>().Where(l => l.ClientID == filter.ClientID), filter, licenseType)
                     .OrderByDescending(l => l.Time).ToList();
@@ -206,7 +204,7 @@ namespace SC.Server.DataAccess
 
         public static List<ClientSecurityLogInfo> GetSecurityLogListByCondition(ClientSecurityLogSearchFilter filter, string sortBy, bool descend, int indexPage, int pageRows, string licenseType, bool isAllGroups)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 return Page(Sort(SecurityLogsOfGroup(ctx, filter, licenseType, isAllGroups).ToList(), sortBy, sortBy == null || descend, "Time"), indexPage, pageRows);
             }
@@ -214,7 +212,7 @@ namespace SC.Server.DataAccess
 
         public static int GetSecurityLogCountByCondition(ClientSecurityLogSearchFilter filter, string enableType, bool isAllGroups)
         {
-            using (ScDataContext ctx = new ScDataContext(DataAccessHelper.ConnectionString))
+            using (ScDataContext ctx = DataAccessHelper.NewContext())
             {
                 return SecurityLogsOfGroup(ctx, filter, enableType, isAllGroups).Count();
             }

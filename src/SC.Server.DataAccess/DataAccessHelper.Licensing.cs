@@ -20,7 +20,7 @@ namespace SC.Server.DataAccess
 
         public static void ResetEntitlement(string productCode, string hash)
         {
-            using (ScDataContext ctx = new ScDataContext(ConnectionString))
+            using (ScDataContext ctx = NewContext())
             {
                 ctx.Set<ProductLicenseInfo>().Where(p => p.ProductCode == productCode).ExecuteUpdate(s => s
                     .SetProperty(p => p.MachineID, (string)null)
@@ -42,7 +42,7 @@ namespace SC.Server.DataAccess
 
         public static void ResetLicenseData(int licenseInfoId, string hash)
         {
-            using (ScDataContext ctx = new ScDataContext(ConnectionString))
+            using (ScDataContext ctx = NewContext())
             {
                 ctx.Set<LicenseInfo>().Where(l => l.Id == licenseInfoId).ExecuteUpdate(s => s
                     .SetProperty(l => l.KeyStatus, (KeyStatusEnum?)null)

@@ -35,7 +35,7 @@ namespace SC.Server.DataAccess
         /// <summary>Raised on each object GetObject/GetFirstObject returns (the licensing rows check their hash here).</summary>
         static partial void OnObjectLoaded(object entity);
 
-        private static ScDataContext NewContext()
+        internal static ScDataContext NewContext()
         {
             return new ScDataContext(ConnectionString);
         }
@@ -54,9 +54,8 @@ namespace SC.Server.DataAccess
 
         private static void Seed(ScDataContext ctx)
         {
-            Guid allClients = new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1");
-            ctx.Add(new ClientGroupInfo { ID = allClients, PID = Guid.Empty, GroupName = "All Clients", Order = 1 });
-            ctx.Add(new ClientGroupInfo { ID = new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F"), PID = allClients, GroupName = "Ungrouped Clients", Order = 1 });
+            ctx.Add(new ClientGroupInfo { ID = LinqQueries.AllClients, PID = Guid.Empty, GroupName = "All Clients", Order = 1 });
+            ctx.Add(new ClientGroupInfo { ID = LinqQueries.UngroupedClients, PID = LinqQueries.AllClients, GroupName = "Ungrouped Clients", Order = 1 });
             ctx.Add(new MiscInfo { ID = new Guid("266d75cd-f8b8-4f17-8eaa-b953923308a9"), ObjectName = "DatabaseVersion", Content = DatabaseVersion });
             ctx.Add(new MiscInfo { ID = new Guid("5e0e8047-5a7d-4f1b-a3a4-c797d6fa41cf"), ObjectName = "MEEServer", Content = string.Empty });
             ctx.Add(new MiscInfo { ID = new Guid("6fb392b8-a314-434a-bc67-1b8808dfc945"), ObjectName = "ComputerScanTask", Content = string.Empty });
@@ -269,17 +268,16 @@ namespace SC.Server.DataAccess
 
         public static void UpdateBatch<T, P1>(P1 a, Func<ScDataContext, P1, IQueryable<T>> query, Expression<Func<T, T>> setter) where T : class
         {
-            List<KeyValuePair<PropertyInfo, Delegate>> assignments = ((MemberInitExpression)setter.Body).Bindings
-                .Cast<MemberAssignment>()
-                .Select(b => new KeyValuePair<PropertyInfo, Delegate>((PropertyInfo)b.Member, Expression.Lambda(b.Expression, setter.Parameters).Compile()))
-                .ToList();
+            Func<T, T> build = setter.Compile();
+            List<PropertyInfo> properties = ((MemberInitExpression)setter.Body).Bindings.Select(b => (PropertyInfo)b.Member).ToList();
             Save(ctx =>
             {
                 foreach (T row in query(ctx, a).ToList())
                 {
-                    foreach (KeyValuePair<PropertyInfo, Delegate> assignment in assignments)
+                    T values = build(row);
+                    foreach (PropertyInfo property in properties)
                     {
-                        assignment.Key.SetValue(row, assignment.Value.DynamicInvoke(row));
+                        property.SetValue(row, property.GetValue(values));
                     }
                 }
             });
@@ -317,7 +315,7 @@ namespace SC.Server.DataAccess
 
         public static void InsertOrUpdateSyslogConfiguration(SyslogConfiguration configuration)
         {
-            InsertOrUpdate<SyslogConfiguration, Guid>(configuration, (ctx, id) => ctx.Set<SyslogConfiguration>(), Guid.Empty);
+            InsertOrUpdate(configuration, LinqQueries.CompiledQuery_GetSyslogConfiguration, Guid.Empty);
         }
 
         public static ClientLastSeen AddClientLastSeen(ClientLastSeen lastSeen)

@@ -135,13 +135,17 @@ namespace SC.Server.DataAccess
             return ctx.Set<CommandToClientInfo>().Where(c => c.Status != (byte)CommandStatusEnum.Finished);
         }
 
+        private static IQueryable<byte> CommandTypes(ScDataContext ctx, IQueryable<CommandToClientInfo> rows)
+        {
+            return rows.Join(ctx.Set<CommandInfo>(), c => c.CommandID, command => command.ID, (c, command) => command.CommandType);
+        }
+
         public static readonly Func<ScDataContext, IQueryable<Guid>> CompiledQuery_GetNoCompletedCommandClient =
             ctx => UnfinishedCommands(ctx).Select(c => c.ClientID).Distinct();
 
         public static readonly Func<ScDataContext, CommandTypeEnum, Guid, int> CompiledQuery_GetCommandInfoCountByCommandTypeAndClientId =
-            (ctx, type, clientID) => UnfinishedCommands(ctx).Where(c => c.ClientID == clientID)
-                .Join(ctx.Set<CommandInfo>(), c => c.CommandID, command => command.ID, (c, command) => command)
-                .Count(command => command.CommandType == (byte)type);
+            (ctx, type, clientID) => CommandTypes(ctx, UnfinishedCommands(ctx).Where(c => c.ClientID == clientID))
+                .Count(commandType => commandType == (byte)type);
 
         public static readonly Func<ScDataContext, Guid, IQueryable<ClientCommandInfo>> CompiledQuery_GetCommandTypeByClientId =
             (ctx, clientID) => ctx.Set<CommandToClientInfo>()

@@ -11,6 +11,7 @@ namespace SC.Server.DataAccess
     {
         #region group tree
 
+        internal static readonly Guid AllClients = new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1");
         internal static readonly Guid UngroupedClients = new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F");
 
         /// <summary>The group (when it exists) followed by its descendants, parents before children, when withChildren.</summary>

@@ -45,9 +45,8 @@ namespace SC.Server.DataAccess
 
         private static int ScanCommandCount(ScDataContext ctx, DateTime from, DateTime to, Guid groupID, bool withChildren, bool finished)
         {
-            return CommandsOfGroup(ctx, groupID, withChildren)
-                .Where(c => c.SendTime >= from && c.SendTime <= to && (c.Status == (byte)CommandStatusEnum.Finished) == finished)
-                .Join(ctx.Set<CommandInfo>(), c => c.CommandID, command => command.ID, (c, command) => command.CommandType)
+            return CommandTypes(ctx, CommandsOfGroup(ctx, groupID, withChildren)
+                .Where(c => c.SendTime >= from && c.SendTime <= to && (c.Status == (byte)CommandStatusEnum.Finished) == finished))
                 .Count(type => ScanCommands.Contains(type));
         }
 
@@ -87,14 +86,9 @@ namespace SC.Server.DataAccess
             return ctx.Set<T>().Where(r => r.SampleTime == day.Date && groups.Contains(r.GroupID));
         }
 
-        private static IQueryable<OverallSystemStatusStatistics> OverallOfDay(ScDataContext ctx, DateTime day, Guid groupID, bool withChildren)
-        {
-            return OfDay<OverallSystemStatusStatistics>(ctx, day, groupID, withChildren);
-        }
-
         private static IQueryable<ClientPMStatisticsInfo> ProductOfDay(ScDataContext ctx, DateTime day, Guid groupID, bool withChildren, bool mbae)
         {
-            List<OverallSystemStatusStatistics> rows = OverallOfDay(ctx, day, groupID, withChildren).ToList();
+            List<OverallSystemStatusStatistics> rows = OfDay<OverallSystemStatusStatistics>(ctx, day, groupID, withChildren).ToList();
             return rows.Take(1).Select(r => new ClientPMStatisticsInfo
             {
                 PMEnabled = rows.Sum(x => mbae ? x.MBAEEnabled : x.PMEnabled),
@@ -211,8 +205,7 @@ namespace SC.Server.DataAccess
             (ctx, from, to, groupID, withChildren) => ScanCommandCount(ctx, from, to, groupID, withChildren, false);
 
         public static readonly Func<ScDataContext, Guid, int> CompiledQuery_GetScanCommandInfoByClientId =
-            (ctx, clientID) => UnfinishedCommands(ctx).Where(c => c.ClientID == clientID)
-                .Join(ctx.Set<CommandInfo>(), c => c.CommandID, command => command.ID, (c, command) => command.CommandType)
+            (ctx, clientID) => CommandTypes(ctx, UnfinishedCommands(ctx).Where(c => c.ClientID == clientID))
                 .Count(type => ScanCommands.Contains(type));
 
         public static readonly Func<ScDataContext, Guid, bool, int> CompiledQuery_GetFinishCommandNumber =
@@ -353,7 +346,7 @@ namespace SC.Server.DataAccess
         public static readonly Func<ScDataContext, DateTime, Guid, bool, IQueryable<OverallSystemInfo>> CompiledQuery_GetOverallSystemInfoByDate =
             (ctx, day, groupID, withChildren) =>
             {
-                List<OverallSystemStatusStatistics> rows = OverallOfDay(ctx, day, groupID, withChildren).ToList();
+                List<OverallSystemStatusStatistics> rows = OfDay<OverallSystemStatusStatistics>(ctx, day, groupID, withChildren).ToList();
                 return rows.Take(1).Select(r => new OverallSystemInfo
                 {
                     ServerStatus = r.ServerStatus,

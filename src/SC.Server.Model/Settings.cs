@@ -1,4 +1,5 @@
 using System;
+using SC.Common;
 
 namespace SC.Server.Model
 {
@@ -44,7 +45,7 @@ namespace SC.Server.Model
             return new MiscInfo
             {
                 ID = MiscID,
-                Content = ModelXml.ToXElement(this).ToString()
+                Content = ParseObjectHelper.XMLSerializeObject(this)
             };
         }
     }

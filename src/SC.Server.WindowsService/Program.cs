@@ -44,15 +44,15 @@ namespace SC.Server.WindowsService
                 throw new InvalidOperationException("The database version does not match the service.");
             }
 
-            LicenseManager.EnsureInitialLicensingDataIsSetUp();
             licenseManager = LicenseManager.CreateObject();
+            licenseManager.SetUpInitialLicensingData();
             licenseManager.BeginCheckTimerWork();
 
             ClientCache clientCache = ClientCache.Current;
             UserCache userCache = UserCache.Current;
             facade.ResetRemoteInstallClientStatus();
             SyslogConfiguration syslog = facade.GetSyslogConfiguration();
-            SysLogger.Instance.Configure(Convert.ToInt32(syslog.Facility), Convert.ToInt32(syslog.Severity), syslog.ApplicationName, syslog.Protocol, Convert.ToInt32(syslog.Port), syslog.ServerAddress, syslog.Enabled, syslog.PayloadFormat);
+            SysLogger.Instance.Configure(syslog.Facility, syslog.Severity, syslog.ApplicationName, syslog.Protocol, syslog.Port, syslog.ServerAddress, syslog.Enabled, syslog.PayloadFormat);
 
             Every(TimeSpan.FromMinutes(1), () => ClientCache.Current.JudgeClientStatus());
             Every(TimeSpan.FromHours(1), () => ClientCache.Current.StatisticClientStatus(Truncate(DateTime.Now, TimeSpan.FromHours(1))));

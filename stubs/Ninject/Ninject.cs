@@ -19,11 +19,6 @@ namespace Ninject
         public bool InjectNonPublic { get; set; }
     }
 
-    public class ActivationException : Exception
-    {
-        public ActivationException(string message) : base(message) { }
-    }
-
     public class StandardKernel
     {
         private readonly NinjectSettings settings;
@@ -60,13 +55,9 @@ namespace Ninject
             {
                 if (service.IsInterface || service.IsAbstract || service.IsValueType || service == typeof(string))
                 {
-                    throw new ActivationException("No binding available for " + service.FullName);
+                    throw new InvalidOperationException("No binding available for " + service.FullName);
                 }
                 return Create(service, path);
-            }
-            if (binding.HasConstant)
-            {
-                return binding.Constant;
             }
             if (!binding.Singleton)
             {
@@ -83,7 +74,7 @@ namespace Ninject
         {
             if (path.Contains(type))
             {
-                throw new ActivationException("Cyclical dependency while activating " + type.FullName);
+                throw new InvalidOperationException("Cyclical dependency while activating " + type.FullName);
             }
             BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | (settings.InjectNonPublic ? BindingFlags.NonPublic : 0);
             ConstructorInfo[] ctors = type.GetConstructors(flags);
@@ -91,7 +82,7 @@ namespace Ninject
                                    ?? ctors.OrderByDescending(c => c.GetParameters().Length).FirstOrDefault();
             if (ctor == null)
             {
-                throw new ActivationException("No usable constructor on " + type.FullName);
+                throw new InvalidOperationException("No usable constructor on " + type.FullName);
             }
             path.Push(type);
             try
@@ -110,10 +101,7 @@ namespace Ninject
     {
         public Type Service;
         public Type Implementation;
-        public bool HasConstant;
-        public object Constant;
         public bool Singleton;
-        public string Name;
         public object Instance;
     }
 }
@@ -137,8 +125,8 @@ namespace Ninject.Syntax
 
         public BindingSyntax<T> ToConstant(T value)
         {
-            Binding.HasConstant = true;
-            Binding.Constant = value;
+            Binding.Instance = value;
+            Binding.Singleton = true;
             return this;
         }
 
@@ -150,7 +138,6 @@ namespace Ninject.Syntax
 
         public BindingSyntax<T> Named(string name)
         {
-            Binding.Name = name;
             return this;
         }
     }

@@ -70,7 +70,6 @@ namespace SC.Common.Syslog
                 transport = protocol;
             }
 
-            byte[] data = Encoding.UTF8.GetBytes(line);
             try
             {
                 if (string.Equals(transport, "TCP", StringComparison.OrdinalIgnoreCase))
@@ -84,6 +83,7 @@ namespace SC.Common.Syslog
                 }
                 else
                 {
+                    byte[] data = Encoding.UTF8.GetBytes(line);
                     using (UdpClient client = new UdpClient())
                     {
                         client.Send(data, data.Length, host, targetPort);

@@ -10,14 +10,8 @@ namespace SC.Server.Business.Licensing
     {
         public int GetProductSeatCount(string productCode)
         {
-            SCHelper.LicenseTypeEnum? licenseType = ProductSettings.GetLicenseTypeEnum(productCode);
-            if (licenseType == null)
-            {
-                throw new ArgumentException(string.Format("Unknown product code: {0}", productCode), "productCode");
-            }
-
             BusinessFacade facade = new BusinessFacade("System");
-            switch (licenseType.Value)
+            switch (ProductSettings.GetLicenseTypeEnum(productCode))
             {
                 case SCHelper.LicenseTypeEnum.MBAM:
                     return facade.GetMBAMClientCount();
@@ -26,7 +20,7 @@ namespace SC.Server.Business.Licensing
                 case SCHelper.LicenseTypeEnum.MBRW:
                     return facade.GetMBRWClientCount();
                 default:
-                    throw new NotSupportedException(licenseType.Value.ToString());
+                    throw new ArgumentException(string.Format("Unknown product code: {0}", productCode), "productCode");
             }
         }
     }

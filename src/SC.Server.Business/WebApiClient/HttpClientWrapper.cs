@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
+using SC.Server.Business.Licensing;
 
 namespace SC.Server.Business.WebApiClient
 {
@@ -12,7 +13,7 @@ namespace SC.Server.Business.WebApiClient
     /// Posts a JSON request to a web API and reads the JSON answer, whatever its HTTP status, into TResponse;
     /// the status goes into the response's HttpStatus property.
     /// </summary>
-    public class HttpClientWrapper<TRequest, TResponse> : IDisposable where TResponse : class, new()
+    public class HttpClientWrapper<TRequest, TResponse> : IDisposable where TResponse : KeystoneModel, new()
     {
         private readonly string baseUrl;
         private readonly string mediaType;
@@ -43,11 +44,7 @@ namespace SC.Server.Business.WebApiClient
             using (var reader = new StreamReader(response.Content.ReadAsStream()))
             {
                 TResponse result = JsonConvert.DeserializeObject<TResponse>(reader.ReadToEnd()) ?? new TResponse();
-                var statusProperty = typeof(TResponse).GetProperty("HttpStatus");
-                if (statusProperty != null)
-                {
-                    statusProperty.SetValue(result, response.StatusCode);
-                }
+                result.HttpStatus = response.StatusCode;
                 return result;
             }
         }

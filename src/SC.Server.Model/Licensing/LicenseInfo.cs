@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Xml.Serialization;
 using SC.Server.DataAccess.Enums;
 
 namespace SC.Server.Model
@@ -20,7 +19,6 @@ namespace SC.Server.Model
         public string LicenseKeyValue { get; set; }
         public KeyStatusEnum? KeyStatus { get; set; }
         public DateTime TimeStamp { get; set; }
-        [XmlIgnore]
         public List<ProductLicenseInfo> ProductLicenseInfos { get; set; }
 
         // Id is left out: the hash is set before the row is first inserted and its identity assigned.
