@@ -9,6 +9,7 @@ using SC.Common;
 using SC.Server.Business;
 using SC.Server.Model;
 using Xunit;
+using static SC.Server.Tests.TestData;
 
 namespace SC.Server.Tests
 {
@@ -135,11 +136,7 @@ namespace SC.Server.Tests
                 Guid imported = Import(facade).Single(c => c.HostName == "LAB-PC02").x_ID;
                 bool isNew;
 
-                ClientInfo client = facade.RegisterClient(new ClientInfo
-                {
-                    x_ID = Guid.NewGuid(), HostName = "LAB-PC02", Domain = "sc.test", IsDomainOrWorkgroup = true, MacAddress = "00-11-22-33-44-66",
-                    IPAddress = "10.0.0.6", CurrentLogonUser = "bob", OS = "Windows 11 Pro", ClientVersion = "1.0"
-                }, false, @"sc.test\Workstations\Lab", out isNew);
+                ClientInfo client = facade.RegisterClient(NewClient("LAB-PC02", "10.0.0.6", domain: "sc.test"), false, @"sc.test\Workstations\Lab", out isNew);
 
                 Assert.False(isNew);
                 Assert.Equal(imported, client.x_ID);

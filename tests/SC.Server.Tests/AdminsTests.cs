@@ -9,13 +9,12 @@ using SC.Server.DataAccess;
 using SC.Server.Model;
 using SC.Server.WindowsService;
 using Xunit;
+using static SC.Server.Tests.TestData;
 
 namespace SC.Server.Tests
 {
     public class AdminsTests
     {
-        private static readonly Guid AllClients = new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1");
-
         private static Guid Local(BusinessFacade facade, string name, string password, long permission = 0, params Guid[] groups)
         {
             return facade.CreateAdmin(new AdminInfo
@@ -23,11 +22,6 @@ namespace SC.Server.Tests
                 UserName = name, FullName = name.ToUpper(), Password = password, IsEnabled = true, Permission = permission,
                 Role = AdminRoleEnum.Department, ManagedClientGroups = groups.Select(g => new ClientGroup(g.ToString())).ToList()
             }, null, null);
-        }
-
-        private static List<string> Log(BusinessFacade facade)
-        {
-            return facade.GetAdminLogList(null, null, 1, 0).Select(l => l.Description).ToList();
         }
 
         [Fact]
@@ -61,7 +55,8 @@ namespace SC.Server.Tests
                 facade.RemoveAdmin(facade.GetAdminByUserID(alice));
                 facade.BatchRemoveAdmin(facade.GetAdminList());
                 Assert.Equal("Admin", facade.GetAdminList().Single().UserName);
-                Assert.Equal(new[] { "Remove users [robert].", "Remove user [alice].", "Change user [robert] password.", "Enable user [alice].", "Edit user [alice]." }, Log(facade).Take(5));
+                Assert.Equal(new[] { "Remove users [robert].", "Remove user [alice].", "Change user [robert] password.", "Enable user [alice].", "Edit user [alice].",
+                    "Create user [bob].", "Create user [alice]." }, AdminLog(facade));
             }
         }
 
@@ -92,9 +87,11 @@ namespace SC.Server.Tests
             }
         }
 
-        private static Guid Group(BusinessFacade facade, string name, Guid parent)
+        /// <summary>Groups G1 > G1a and G2 under All Clients, and the local admin dave who manages G1.</summary>
+        private static (Guid g1, Guid g1a, Guid g2, Guid dave) DaveManagesG1(BusinessFacade facade)
         {
-            return facade.CreateClientGroup(new ClientGroupInfo { GroupName = name, PID = parent });
+            Guid g1 = NewGroup(facade, "G1", AllClients), g1a = NewGroup(facade, "G1a", g1), g2 = NewGroup(facade, "G2", AllClients);
+            return (g1, g1a, g2, Local(facade, "dave", "pw", 1, g1));
         }
 
         private static Guid DomainGroupAdmin(BusinessFacade facade, Guid managed)
@@ -114,8 +111,7 @@ namespace SC.Server.Tests
             using (new TestDatabase())
             {
                 BusinessFacade facade = new BusinessFacade("Admin");
-                Guid g1 = Group(facade, "G1", AllClients), g1a = Group(facade, "G1a", g1), g2 = Group(facade, "G2", AllClients);
-                Guid dave = Local(facade, "dave", "pw", 1, g1);
+                var (g1, g1a, g2, dave) = DaveManagesG1(facade);
                 Guid ops = DomainGroupAdmin(facade, g2);
                 List<Guid> opsList = new List<Guid> { ops };
                 Guid builtIn = facade.GetAdminList().Single(a => a.UserName == "Admin").x_ID;
@@ -142,8 +138,7 @@ namespace SC.Server.Tests
             using (new TestDatabase())
             {
                 BusinessFacade facade = new BusinessFacade("Admin");
-                Guid g1 = Group(facade, "G1", AllClients), g1a = Group(facade, "G1a", g1), g2 = Group(facade, "G2", AllClients);
-                Guid dave = Local(facade, "dave", "pw", 1, g1);
+                var (g1, g1a, g2, dave) = DaveManagesG1(facade);
                 AdminInfo admin = facade.AdminLogon("Admin", "Admin", "127.0.0.1");
                 UserCache cache = UserCache.Current;
                 cache.ClearUserCache();
@@ -219,7 +214,7 @@ namespace SC.Server.Tests
                 facade.SetCheckOUInterval(30);
                 facade.SetCheckOUInterval(45);
                 Assert.Equal(45, facade.GetCheckOUInterval());
-                Assert.Contains("Set synchronization interval: 45 minutes.", Log(facade));
+                Assert.Contains("Set synchronization interval: 45 minutes.", AdminLog(facade));
             }
         }
 

@@ -10,6 +10,7 @@ using SC.Server.DataAccess;
 using SC.Server.Model;
 using SC.Server.WindowsService;
 using Xunit;
+using static SC.Server.Tests.TestData;
 using Filter = SC.Server.Model.ClientSearchFilter;
 using LogFilter = SC.Server.Model.ClientSecurityLogSearchFilter;
 
@@ -17,24 +18,6 @@ namespace SC.Server.Tests
 {
     public class ClientsTests
     {
-        private static readonly Guid AllClients = new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1");
-        private static readonly Guid Ungrouped = new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F");
-
-        private static ClientInfo NewClient(string host, string ip, Guid? group = null, string domain = "corp.local")
-        {
-            return new ClientInfo
-            {
-                x_ID = Guid.NewGuid(), HostName = host, Domain = domain, IsDomainOrWorkgroup = true, IPAddress = ip, MacAddress = "MAC-" + host,
-                CurrentLogonUser = "user", OS = "Windows 10", ClientVersion = "1.0", MbamVersion = "1.0", GroupID = group
-            };
-        }
-
-        private static ClientInfo Register(BusinessFacade f, ClientInfo client)
-        {
-            bool isNew;
-            return f.RegisterClient(client, false, null, out isNew);
-        }
-
         private static (ClientInfo, ClientInfo) TwoClients(BusinessFacade f, Guid? groupOfB = null)
         {
             return (Register(f, NewClient("PC-A", "10.0.0.5")), Register(f, NewClient("PC-B", "10.0.0.6", groupOfB)));
@@ -57,11 +40,6 @@ namespace SC.Server.Tests
         private static string Hosts(BusinessFacade f, Filter filter, string sortBy = null, int index = 1, int rows = 0, bool isAllGroups = true)
         {
             return string.Join(",", f.GetClientList(filter, sortBy, sortBy != null, index, rows, isAllGroups).Select(c => c.HostName));
-        }
-
-        private static IEnumerable<string> Audit(BusinessFacade f)
-        {
-            return f.GetAdminLogList(new AdminLogSearchFilter(), null, 1, 50).Select(l => l.Description);
         }
 
         [Fact]
@@ -178,8 +156,8 @@ namespace SC.Server.Tests
             using (new TestDatabase())
             {
                 var f = new BusinessFacade("tester");
-                Guid g1 = f.CreateClientGroup(new ClientGroupInfo { GroupName = "G1", PID = AllClients });
-                Guid g2 = f.CreateClientGroup(new ClientGroupInfo { GroupName = "G2", PID = g1 });
+                Guid g1 = NewGroup(f, "G1", AllClients);
+                Guid g2 = NewGroup(f, "G2", g1);
                 Guid p = f.CreatePolicy(new PolicyContentInfo { Name = "P", IsEnabled = true, Priority = 1 }).PolicyContent.x_ID;
                 ClientInfo a = Register(f, NewClient("PC-A", "10.0.0.5", g1)), b = Register(f, NewClient("PC-B", "10.0.1.5"));
                 ClientInfo c = Register(f, NewClient("LAB-C", "10.0.0.77", g2, "lab.local"));
@@ -208,7 +186,7 @@ namespace SC.Server.Tests
                 Assert.Equal("PC-A", Hosts(f, null));
                 f.BatchDeleteClients(new[] { a }, true);
                 Assert.Empty(f.GetClientStatus());
-                Assert.Contains("Remove client [PC-A].", Audit(f));
+                Assert.Contains("Remove client [PC-A].", AdminLog(f));
             }
         }
 
@@ -227,7 +205,7 @@ namespace SC.Server.Tests
                     f.GetSystemLogByClientID(a.x_ID, new ClientSystemLogSearchFilter { StartTime = DateTime.Now.AddHours(1) }).Count });
                 f.DeleteSystemLog(a);
                 Assert.Equal(new[] { 0, 1 }, new[] { f.GetSystemLogByClientID(a.x_ID, null).Count, f.GetSystemLogByClientID(b.x_ID, null).Count });
-                Assert.Contains("Clear client [PC-A] system logs.", Audit(f));
+                Assert.Contains("Clear client [PC-A] system logs.", AdminLog(f));
             }
         }
 
@@ -249,7 +227,7 @@ namespace SC.Server.Tests
             using (new TestDatabase())
             {
                 var f = new BusinessFacade("tester");
-                Guid g = f.CreateClientGroup(new ClientGroupInfo { GroupName = "G", PID = AllClients });
+                Guid g = NewGroup(f, "G", AllClients);
                 var (a, b) = TwoClients(f, g);
                 DateTime day = DateTime.Today.AddHours(9);
                 ClientSecurityLogInfo resolved = Threat(a, "MBAM", "T1", day), exploit = Threat(a, "MBAE", "E1", day.AddHours(1));
@@ -290,7 +268,7 @@ namespace SC.Server.Tests
                 f.AddSecurityLog(Threat(b, "MBAM", "T4", day), b);
                 f.DeleteAllClientLog();
                 Assert.Equal("|00", left());
-                Assert.Contains("Clear client [PC-B] security logs.", Audit(f));
+                Assert.Contains("Clear client [PC-B] security logs.", AdminLog(f));
             }
         }
 
@@ -356,7 +334,7 @@ namespace SC.Server.Tests
                     f.GetClientByID(a.x_ID).DatabaseVersion, Assert.Single(f.GetHasCommandClient()), finished(CommandTypeEnum.FullScan) });
                 f.FinishCommand(b.x_ID, CommandTypeEnum.FullScan, commandsB[0].ClientCommandID, DateTime.Now, DateTime.Now, 0, "");
                 Assert.Equal(new[] { true, false }, new[] { finished(CommandTypeEnum.FullScan), finished(CommandTypeEnum.GetDBVersion) });
-                Assert.Contains("Send full scan command to clients [PC-A,PC-B].", Audit(f));
+                Assert.Contains("Send full scan command to clients [PC-A,PC-B].", AdminLog(f));
             }
         }
     }

@@ -5,6 +5,7 @@ using SC.Server.Business;
 using SC.Server.Model;
 using SC.Server.WindowsService;
 using Xunit;
+using static SC.Server.Tests.TestData;
 using static SC.Server.Model.DeploymentClientEnum;
 using R = SC.Server.Model.RemoteComputerStatusEnum;
 
@@ -12,19 +13,11 @@ namespace SC.Server.Tests
 {
     public class GroupsPoliciesTests
     {
-        private static readonly Guid AllClients = new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1"), Ungrouped = new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F");
         private readonly BusinessFacade facade = new BusinessFacade("tester", "127.0.0.1");
 
-        private Guid NewGroup(string name, Guid parent, string description = null)
+        private ClientInfo Client(string host, string ip, Guid? group = null, string domain = "corp.local", string mask = null)
         {
-            return facade.CreateClientGroup(new ClientGroupInfo { GroupName = name, PID = parent, Description = description });
-        }
-
-        private ClientInfo Client(string host, string ip, string domain = "corp.local", string mask = null, Guid? group = null)
-        {
-            bool isNew;
-            return facade.RegisterClient(new ClientInfo { x_ID = Guid.NewGuid(), HostName = host, Domain = domain, IPAddress = ip, SubnetMask = mask, MacAddress = host,
-                CurrentLogonUser = "user", OS = "Windows 10", ClientVersion = "1.0", GroupID = group }, false, null, out isNew);
+            return Register(facade, NewClient(host, ip, group, domain, mask));
         }
 
         private static DeploymentClientInfo Rule(DeploymentClientEnum type, string baseName, string extension = null)
@@ -37,7 +30,7 @@ namespace SC.Server.Tests
         {
             using (new TestDatabase())
             {
-                Guid a = NewGroup("A", AllClients), b = NewGroup("B", AllClients), c = NewGroup("C", a), d = NewGroup("D", a, "OU=D,DC=corp");
+                Guid a = NewGroup(facade, "A", AllClients), b = NewGroup(facade, "B", AllClients), c = NewGroup(facade, "C", a), d = NewGroup(facade, "D", a, "OU=D,DC=corp");
 
                 ClientGroupInfo root = facade.GetClientGroupInfo(null);
                 List<ClientGroupInfo> tree = root.ChildGroupInfo.Concat(root.ChildGroupInfo[1].ChildGroupInfo).ToList();
@@ -54,13 +47,13 @@ namespace SC.Server.Tests
                 Assert.True(facade.GroupExists(c));
                 Assert.Equal("B\\C2", facade.GetGroupFullPath(c));
 
-                Assert.Throws<Exception>(() => NewGroup("ungrouped clients", AllClients));
-                Assert.Throws<Exception>(() => NewGroup("X", Ungrouped));
-                Assert.Throws<Exception>(() => NewGroup("X", Guid.NewGuid()));
+                Assert.Throws<Exception>(() => NewGroup(facade, "ungrouped clients", AllClients));
+                Assert.Throws<Exception>(() => NewGroup(facade, "X", Ungrouped));
+                Assert.Throws<Exception>(() => NewGroup(facade, "X", Guid.NewGuid()));
                 Assert.Throws<Exception>(() => facade.MoveGroup(new ClientGroupInfo { ID = Ungrouped }, new ClientGroupInfo { ID = a }));
                 Assert.Equal("The group \"A\" cannot be moved into its own subgroup \"D\".", Assert.Throws<Exception>(() =>
                     facade.MoveGroup(new ClientGroupInfo { ID = a, PID = AllClients, GroupName = "A" }, new ClientGroupInfo { ID = d, GroupName = "D" })).Message);
-                NewGroup("D", b);
+                NewGroup(facade, "D", b);
                 Assert.Throws<Exception>(() => facade.MoveGroup(new ClientGroupInfo { ID = d, PID = a, GroupName = "D" }, new ClientGroupInfo { ID = b }));
             }
         }
@@ -70,9 +63,9 @@ namespace SC.Server.Tests
         {
             using (new TestDatabase())
             {
-                NewGroup("Sales", NewGroup("Sales", AllClients));
+                NewGroup(facade, "Sales", NewGroup(facade, "Sales", AllClients));
 
-                Assert.Equal("A group named \"SALES\" already exists.", Assert.Throws<Exception>(() => NewGroup("SALES", AllClients)).Message);
+                Assert.Equal("A group named \"SALES\" already exists.", Assert.Throws<Exception>(() => NewGroup(facade, "SALES", AllClients)).Message);
                 Assert.Equal(4, facade.GetClientGroupIDList().Count);
             }
         }
@@ -82,8 +75,8 @@ namespace SC.Server.Tests
         {
             using (new TestDatabase())
             {
-                Guid a = NewGroup("A", AllClients), c = NewGroup("C", a), b = NewGroup("B", AllClients);
-                ClientInfo c1 = Client("PC-01", "10.0.0.1", group: a), c2 = Client("PC-02", "10.0.0.2", group: c), c3 = Client("PC-03", "10.0.0.3");
+                Guid a = NewGroup(facade, "A", AllClients), c = NewGroup(facade, "C", a), b = NewGroup(facade, "B", AllClients);
+                ClientInfo c1 = Client("PC-01", "10.0.0.1", a), c2 = Client("PC-02", "10.0.0.2", c), c3 = Client("PC-03", "10.0.0.3");
                 facade.UpdateClientStatus(c3.x_ID, StatusEnum.Offline);
                 facade.UpdateMBAEVersion(c2.x_ID, "1.1");
                 ClientCache.Current.Reload();
@@ -165,9 +158,9 @@ namespace SC.Server.Tests
         {
             using (new TestDatabase())
             {
-                Guid b = NewGroup("B", AllClients);
+                Guid b = NewGroup(facade, "B", AllClients);
                 ClientInfo[] c = { Client("PC-01", "10.0.0.5", mask: "255.255.255.0"), Client("PC-02", "10.0.1.7", mask: "255.255.0.0"),
-                    Client("LAB-1", "192.168.1.10", "lab.example"), Client("SRV-9", "172.16.0.9", "other.net", group: b), Client("KIOSK", "172.16.0.20", "other.net") };
+                    Client("LAB-1", "192.168.1.10", domain: "lab.example"), Client("SRV-9", "172.16.0.9", b, "other.net"), Client("KIOSK", "172.16.0.20", domain: "other.net") };
                 ClientCache.Current.Reload();
                 PolicyCache.Current.Reload();
                 ClientCache cache = ClientCache.Current;
@@ -240,7 +233,7 @@ namespace SC.Server.Tests
                     ExecutionResult = "Access denied", Status = (byte)R.Failed, LastDetectionTime = finish });
                 Assert.Equal(new object[] { "Installed", true, "Access denied", (byte)R.Failed },
                     new object[] { target("PC-2").ExecutionResult, target("PC-2").IsManagedClient, target("PC-3").ExecutionResult, target("PC-3").Status });
-                Assert.Contains("\"PC-3\" [10.0.0.3]: Access denied", facade.GetAdminLogList(new AdminLogSearchFilter(), null, 1, 50).Select(l => l.Description));
+                Assert.Contains("\"PC-3\" [10.0.0.3]: Access denied", AdminLog(facade));
 
                 facade.StartComputerAction(pc1, RemoteComputerActionEnum.Check);
                 facade.CancelComputerAction(pc2, RemoteComputerActionEnum.Install, "Stopped by admin");

@@ -5,6 +5,7 @@ using SC.Server.Business.Licensing;
 using SC.Server.Model;
 using SC.Server.WindowsService;
 using Xunit;
+using static SC.Server.Tests.TestData;
 
 namespace SC.Server.Tests
 {
@@ -16,8 +17,8 @@ namespace SC.Server.Tests
             using (new TestDatabase())
             {
                 BusinessFacade facade = new BusinessFacade("System");
-                Guid late = Register(facade, "PC-LATE", "00-11-22-33-44-01", DateTime.Now.AddMinutes(-5));
-                Guid onTime = Register(facade, "PC-ONTIME", "00-11-22-33-44-02", DateTime.Now.AddHours(1));
+                Guid late = Seen(facade, "PC-LATE", DateTime.Now.AddMinutes(-5));
+                Guid onTime = Seen(facade, "PC-ONTIME", DateTime.Now.AddHours(1));
                 ClientCache.Current.Reload();
                 PolicyCache.Current.Reload();
                 UserCache.Current.ClearUserCache();
@@ -49,13 +50,9 @@ namespace SC.Server.Tests
             }
         }
 
-        private static Guid Register(BusinessFacade facade, string hostName, string macAddress, DateTime nextExpectedCheckIn)
+        private static Guid Seen(BusinessFacade facade, string hostName, DateTime nextExpectedCheckIn)
         {
-            bool isNewClient;
-            ClientInfo client = facade.RegisterClient(new ClientInfo
-            {
-                x_ID = Guid.NewGuid(), HostName = hostName, Domain = "corp.local", MacAddress = macAddress, IPAddress = "10.0.0.5", CurrentLogonUser = "user", OS = "Windows 10", ClientVersion = "1.0"
-            }, false, null, out isNewClient);
+            ClientInfo client = Register(facade, NewClient(hostName, "10.0.0.5"));
             facade.AddClientLastSeen(new ClientLastSeen { ClientID = client.x_ID, LastSeen = DateTime.Now.AddHours(-1), NextExpectedCheckIn = nextExpectedCheckIn });
             return client.x_ID;
         }

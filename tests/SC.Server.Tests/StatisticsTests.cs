@@ -8,13 +8,12 @@ using SC.Server.DataAccess;
 using SC.Server.Model;
 using SC.Server.WindowsService;
 using Xunit;
+using static SC.Server.Tests.TestData;
 
 namespace SC.Server.Tests
 {
     public class StatisticsTests
     {
-        private static readonly Guid All = new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1");
-
         private const ThreatLevelEnum Minor = ThreatLevelEnum.Minor, Moderate = ThreatLevelEnum.Moderate;
         private readonly BusinessFacade f = new BusinessFacade("tester", "127.0.0.1");
         private Guid sales, east;
@@ -23,8 +22,8 @@ namespace SC.Server.Tests
         /// <summary>Groups Sales > East; PC-01 and PC-04 in Sales, PC-02 in East, PC-03 ungrouped.</summary>
         private void Seed()
         {
-            sales = f.CreateClientGroup(new ClientGroupInfo { GroupName = "Sales", PID = All });
-            east = f.CreateClientGroup(new ClientGroupInfo { GroupName = "East", PID = sales });
+            sales = NewGroup(f, "Sales", AllClients);
+            east = NewGroup(f, "East", sales);
             pc1 = Client("PC-01", sales, "2024.1", "1.1");
             pc2 = Client("PC-02", east, "2024.2", null);
             pc3 = Client("PC-03", null, "2024.2", null);
@@ -33,13 +32,12 @@ namespace SC.Server.Tests
 
         private ClientInfo Client(string host, Guid? group, string dbVersion, string mbae)
         {
-            bool isNew;
             char n = host.Last();
-            return f.RegisterClient(new ClientInfo
-            {
-                x_ID = Guid.NewGuid(), HostName = host, Domain = "corp", MacAddress = "00-00-00-00-00-0" + n, IPAddress = "10.0.0." + n, CurrentLogonUser = "user" + n,
-                OS = "Windows 10", ClientVersion = "3.0", MbaeVersion = mbae, DatabaseVersion = dbVersion, GroupID = group
-            }, false, null, out isNew);
+            ClientInfo client = NewClient(host, "10.0.0." + n, group, "corp");
+            client.CurrentLogonUser = "user" + n;
+            client.MbaeVersion = mbae;
+            client.DatabaseVersion = dbVersion;
+            return Register(f, client);
         }
 
         private void Log(ClientInfo client, DateTime time, string threat = "Trojan.A", ThreatLevelEnum level = ThreatLevelEnum.Critical, bool resolved = false, string source = "MBAM", string application = "")
@@ -78,10 +76,10 @@ namespace SC.Server.Tests
                 Log(pc1, now.AddDays(-3));
 
                 Is(f.GetTop10Threat(from, to, 10, sales, true), "Trojan.A=3", "Worm.B=1");
-                Is(f.GetTop10Threat(now.AddDays(-4), to, 1, All, true), "Trojan.A=4");
-                Is(f.GetTop10Exploits(from, to, 10, All, true), "Exploit.X=1");
-                Is(f.GetTop10Application(from, to, 10, All, true), "iexplore.exe=1");
-                Is(f.GetTop10ClientWithMostAlerts(from, to, 2, All, true), "PC-01=3", "PC-02=1");
+                Is(f.GetTop10Threat(now.AddDays(-4), to, 1, AllClients, true), "Trojan.A=4");
+                Is(f.GetTop10Exploits(from, to, 10, AllClients, true), "Exploit.X=1");
+                Is(f.GetTop10Application(from, to, 10, AllClients, true), "iexplore.exe=1");
+                Is(f.GetTop10ClientWithMostAlerts(from, to, 2, AllClients, true), "PC-01=3", "PC-02=1");
                 Is(f.GetTop10UserWithMostAlerts(from, to, 10, east, true), "user2=1");
                 Is(f.GetTop10UserWithMostExploits(from, to, 10, east, true), "user2=1");
 
@@ -131,9 +129,9 @@ namespace SC.Server.Tests
                 f.FinishCommand(pc1.x_ID, CommandTypeEnum.FullScan, sent.ClientCommandID, DateTime.Now, DateTime.Now, 0, "");
                 DateTime from = DateTime.Now.AddHours(-1), to = DateTime.Now.AddHours(1);
 
-                Numbers(f.GetCommandStatistics(from, to, All, true), c => c.IsFinished.ToString(), c => c.Number, "True=1", "False=1");
+                Numbers(f.GetCommandStatistics(from, to, AllClients, true), c => c.IsFinished.ToString(), c => c.Number, "True=1", "False=1");
                 Numbers(f.GetCommandStatistics(from, to, sales, false), c => c.IsFinished.ToString(), c => c.Number, "True=1", "False=0");
-                Numbers(f.GetNoCompletedCommandClient(from, to, All, true), c => c.HostName + "/" + c.CommandType, c => (int)c.CommandID, "PC-02/1=1", "PC-02/3=2", "PC-03/3=2");
+                Numbers(f.GetNoCompletedCommandClient(from, to, AllClients, true), c => c.HostName + "/" + c.CommandType, c => (int)c.CommandID, "PC-02/1=1", "PC-02/3=2", "PC-03/3=2");
                 OverallSystemInfo overall = f.GetOverallSystemInfo(DateTime.Today, "2024.2", sales, true);
                 Assert.Equal(new[] { 2, 1, 3 }, new[] { overall.ClientWithLatestUpdate, overall.CommandCompleted, overall.TotalCommand });
 
@@ -145,22 +143,22 @@ namespace SC.Server.Tests
                 Log(pc2, wed.AddDays(5), "Exploit.X", Moderate, source: "MBAE", application: "winword.exe");
                 Func<int, string> day = d => wed.Date.AddDays(d).ToShortDateString();
                 DateTime mayFirst = new DateTime(2024, 5, 1), mayLast = new DateTime(2024, 5, 31);
-                Is(f.GetThreatDetectionStatisticsByDay(mayFirst, mayLast, All, true), day(0) + "=2", day(1) + "=1", day(5) + "=1");
+                Is(f.GetThreatDetectionStatisticsByDay(mayFirst, mayLast, AllClients, true), day(0) + "=2", day(1) + "=1", day(5) + "=1");
                 Is(f.GetThreatDetectionStatisticsByDay(mayFirst, wed.Date.AddDays(4), sales, false), day(0) + "=1");
-                Is(f.GetThreatDetectionStatisticsByWeek(mayFirst, mayLast, All, true), day(-3) + "=3", day(4) + "=1");
+                Is(f.GetThreatDetectionStatisticsByWeek(mayFirst, mayLast, AllClients, true), day(-3) + "=3", day(4) + "=1");
                 Is(f.GetExploitsDetectionStatisticsByDay(mayFirst, mayLast, sales, true), day(5) + "=1");
 
-                Is(f.GetClientDatabaseVersionStatistics(0, All, true), "2024.1=1", "2024.2=3");
+                Is(f.GetClientDatabaseVersionStatistics(0, AllClients, true), "2024.1=1", "2024.2=3");
                 Is(f.GetClientDatabaseVersionStatistics(1, sales, true), "2024.2=2", "2024.1=1");
                 Guid standard = Guid.NewGuid(), strict = Guid.NewGuid();
                 f.UpdateClientPolicy(pc1.x_ID, standard, "Standard", 3);
                 f.UpdateClientPolicy(pc2.x_ID, standard, "Standard", 3);
                 f.UpdateClientPolicy(pc4.x_ID, standard, "Standard", 2);
                 f.UpdateClientPolicy(pc3.x_ID, strict, "Strict", 1);
-                Numbers(f.GetClientPolicyVersionStatistics(All, true), Policy, s => s.Number, "Standard/2=1", "Standard/3=2", "Strict/1=1");
+                Numbers(f.GetClientPolicyVersionStatistics(AllClients, true), Policy, s => s.Number, "Standard/2=1", "Standard/3=2", "Strict/1=1");
                 Is(f.GetClientPMStatistics(sales, true), "Enabled=3", "Disabled=0", "Unknown=0");
-                Is(f.GetMBAEClientStatistics(All, true), "Enabled=1", "Disabled=3", "Unknown=0");
-                Is(f.GetClientGroupStatistics(All, true), "Ungrouped Clients=1", "Sales=2", "East=1");
+                Is(f.GetMBAEClientStatistics(AllClients, true), "Enabled=1", "Disabled=3", "Unknown=0");
+                Is(f.GetClientGroupStatistics(AllClients, true), "Ungrouped Clients=1", "Sales=2", "East=1");
                 Is(f.GetTopClientGroupStatistics(1), "Sales=2");
             }
         }
@@ -173,8 +171,8 @@ namespace SC.Server.Tests
                 Seed();
                 Log(pc1, new DateTime(1900, 1, 1));
                 Log(pc2, DateTime.Now);
-                Is(f.GetTop10Threat(DateTime.MinValue, DateTime.Now.AddHours(1), 10, All, true), "Trojan.A=2");
-                Assert.Empty(f.GetThreatDetectionStatisticsByDay(DateTime.MinValue, DateTime.MinValue, All, true));
+                Is(f.GetTop10Threat(DateTime.MinValue, DateTime.Now.AddHours(1), 10, AllClients, true), "Trojan.A=2");
+                Assert.Empty(f.GetThreatDetectionStatisticsByDay(DateTime.MinValue, DateTime.MinValue, AllClients, true));
             }
         }
 
@@ -196,7 +194,7 @@ namespace SC.Server.Tests
                 ClientCache.Current.StatisticClientStatus(sample.AddHours(1));
 
                 Func<OnlineClientStatisticInfo, string> at = s => s.SampleTime.ToString("HH") + "/" + s.OfflineClientNumber + "/" + s.ScanningClientNumber;
-                Numbers(f.GetOnlineClientNumberIn24Hours(sample.AddHours(2), 24, All, true), at, s => s.OnlineClientNumber, "09/1/1=3", "10/2/1=2");
+                Numbers(f.GetOnlineClientNumberIn24Hours(sample.AddHours(2), 24, AllClients, true), at, s => s.OnlineClientNumber, "09/1/1=3", "10/2/1=2");
                 Numbers(f.GetOnlineClientNumberIn24Hours(sample.AddHours(2), 24, sales, true), at, s => s.OnlineClientNumber, "09/1/1=2", "10/1/1=2");
 
                 f.ModifySignatureVersionInfo(new SignatureConfigInfo { Version = "2024.2" });
@@ -209,17 +207,17 @@ namespace SC.Server.Tests
                 f.DoClientStatistic(yesterday);
                 f.DoClientStatistic(yesterday);
 
-                Assert.Equal(f.GetServerSystemStatus(DateTime.Today, Guid.Empty).OS, f.GetServerSystemStatus(yesterday, All).OS);
+                Assert.Equal(f.GetServerSystemStatus(DateTime.Today, Guid.Empty).OS, f.GetServerSystemStatus(yesterday, AllClients).OS);
                 OverallSystemInfo overall = f.GetOverallSystemInfo(yesterday, null, sales, true);
                 Assert.Equal(new[] { 2, 0, 0 }, new[] { overall.ClientWithLatestUpdate, overall.CommandCompleted, overall.TotalCommand });
                 Assert.Contains(overall.ServerStatus, new[] { "Good", "Normal", "Bad" });
-                Is(f.GetClientGroupStatistics(yesterday, All, true), "Ungrouped Clients=1", "Sales=2", "East=1");
+                Is(f.GetClientGroupStatistics(yesterday, AllClients, true), "Ungrouped Clients=1", "Sales=2", "East=1");
                 Is(f.GetTopClientGroupStatistics(yesterday, 1), "Sales=2");
-                Is(f.GetClientDatabaseVersionStatisticsbyDate(yesterday, 1, All, true), "2024.2=3", "2024.1=1");
+                Is(f.GetClientDatabaseVersionStatisticsbyDate(yesterday, 1, AllClients, true), "2024.2=3", "2024.1=1");
                 Numbers(f.GetClientPolicyVersionStatisticsbyDate(yesterday, sales, true), Policy, s => s.Number, "Standard/3=2");
-                Numbers(f.GetClientPolicyDepolymentStatisticsbyDate(yesterday, All, true), s => s.Name + "/" + s.UndeployedNumber, s => s.DeployedNumber, "Standard/0=2", "Strict/2=0");
+                Numbers(f.GetClientPolicyDepolymentStatisticsbyDate(yesterday, AllClients, true), s => s.Name + "/" + s.UndeployedNumber, s => s.DeployedNumber, "Standard/0=2", "Strict/2=0");
                 Is(f.GetClientPMStatistics(yesterday, east, false), "Enabled=1", "Disabled=0", "Unknown=0");
-                Is(f.GetMBAEClientStatistics(yesterday, All, true), "Enabled=1", "Disabled=3", "Unknown=0");
+                Is(f.GetMBAEClientStatistics(yesterday, AllClients, true), "Enabled=1", "Disabled=3", "Unknown=0");
 
                 Log(pc1, DateTime.Now);
                 f.CreateEmptyThreatStatistics();
