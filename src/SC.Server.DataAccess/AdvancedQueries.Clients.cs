@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
+using SC.Common;
 using SC.Server.Model;
 
 namespace SC.Server.DataAccess
@@ -26,12 +27,6 @@ namespace SC.Server.DataAccess
             return pageRows > 0 ? rows.Skip((Math.Max(indexPage, 1) - 1) * pageRows).Take(pageRows).ToList() : rows.ToList();
         }
 
-        private static uint ToUInt(string ip)
-        {
-            byte[] bytes = IPAddress.Parse(ip.Trim()).GetAddressBytes();
-            return ((uint)bytes[0] << 24) | ((uint)bytes[1] << 16) | ((uint)bytes[2] << 8) | bytes[3];
-        }
-
         private static bool InSubnet(string ip, IPAndSubnetMask subnet)
         {
             IPAddress address;
@@ -39,8 +34,8 @@ namespace SC.Server.DataAccess
             {
                 return false;
             }
-            uint mask = ToUInt(subnet.SubnetMask);
-            return (ToUInt(ip) & mask) == (ToUInt(subnet.IP) & mask);
+            uint mask = Utility.ToNumber(subnet.SubnetMask);
+            return (Utility.ToNumber(ip) & mask) == (Utility.ToNumber(subnet.IP) & mask);
         }
 
         /// <summary>The clients matching every non-empty field of the filter; a group other than "All Clients" includes its sub-groups when isAllGroups.</summary>
