@@ -546,7 +546,6 @@ namespace SC.Server.WindowsService
                 var client = ClientList[clientID];
                 var oldStatus = (StatusEnum)client.x_Status;
 
-                client.x_Status = (byte)status;
                 Logger.Instance.Debug(string.Format("Setting status for {0} - old: {1}, new: {2}", client.HostName, oldStatus, status));
                 var groupID = client.GroupID.Value;
                 if (oldStatus == StatusEnum.Offline && status != StatusEnum.Offline)
@@ -555,12 +554,15 @@ namespace SC.Server.WindowsService
                     // Used for client come online when WCF is still running.
                     Logger.Instance.Debug(string.Format("{0} was offline and is now online, reestablish its cache", client.HostName));
                     RemoveClientFromCache(clientID);
+                    client.x_Status = (byte)status;
                     AddClientToCache(client);
                 }
                 else if (oldStatus != StatusEnum.Offline && status == StatusEnum.Offline)
                 {
                     RemoveClientFromCache(clientID);
                 }
+
+                client.x_Status = (byte)status;
             }
         }
 

@@ -109,6 +109,7 @@ namespace SC.Server.Tests
                 Assert.Equal(new[] { 1, 2 }, new[] { cache.GetOnlineClientCountByGroup(new List<Guid> { Ungrouped }), cache.GetTotalClientCountByGroup(new List<Guid> { Ungrouped }) });
                 f.UpdateClientStatus(a.x_ID, StatusEnum.Online);
                 cache.SetClientStatus(a.x_ID, StatusEnum.Online);
+                Assert.Equal(new[] { 2, 2 }, new[] { cache.GetOnlineClientCountByGroup(new List<Guid> { Ungrouped }), cache.GetTotalClientCountByGroup(new List<Guid> { Ungrouped }) });
                 Assert.Equal(new[] { StatusEnum.Online, StatusEnum.Scanning }, new[] { cache.GetClientStatus(a.x_ID), cache.GetClientStatus(b.x_ID) });
                 Assert.Equal(2, f.GetClientLastSeen().Count);
 
@@ -129,6 +130,9 @@ namespace SC.Server.Tests
             {
                 var f = new BusinessFacade("System");
                 var (a, b) = TwoClients(f);
+                ClientInfo noRansomware = NewClient("PC-C", "10.0.0.7");
+                noRansomware.MbrwVersion = "";
+                Register(f, noRansomware);
                 f.UpdateClientVersion(a.x_ID, "3.1");
                 f.UpdateMBAEVersion(a.x_ID, "1.2");
                 f.UpdateMBAEVersion(b.x_ID, "");
@@ -145,7 +149,7 @@ namespace SC.Server.Tests
                 cache.SetClientDatabaseVersion(a.x_ID, "v2025");
                 Assert.Equal(new[] { "3.1", "3.2", "1.2", "0.9", "v2025", "v2024" }, new[] { cache.GetClientVersion(a.x_ID), cache.GetClientVersion(b.x_ID),
                     cache.GetMBAEVersion(a.x_ID), cache.GetMBRWVersion(b.x_ID), cache.GetClientDatabaseVersion(a.x_ID), cache.GetClientDatabaseVersion(b.x_ID) });
-                Assert.Equal(new[] { 2, 1, 1, 2, 1, 1 }, new[] { f.GetMBAMClientCount(), f.GetMBAEClientCount(), f.GetMBRWClientCount(),
+                Assert.Equal(new[] { 3, 1, 1, 3, 1, 1 }, new[] { f.GetMBAMClientCount(), f.GetMBAEClientCount(), f.GetMBRWClientCount(),
                     cache.GetMBAMClientCount(), cache.GetMBAEClientCount(), cache.GetMBRWClientCount() });
             }
         }

@@ -31,6 +31,11 @@ namespace SC.Server.Business
                 {
                     clientInfo.MbaeVersion = null;
                 }
+
+                if (string.IsNullOrEmpty(clientInfo.MbrwVersion))
+                {
+                    clientInfo.MbrwVersion = null;
+                }
                 
                 clientInfo.x_Status = (byte)StatusEnum.Online;
 
