@@ -45,6 +45,7 @@ namespace SC.Server.Tests
                 Assert.True(facade.GetAdminByUserID(alice).IsEnabled);
 
                 facade.RenameAdmin(bob, "robert");
+                Assert.Throws<Exception>(() => facade.ModifyAdminPassword(bob, "wrong", "pw-new"));
                 Assert.NotNull(facade.ModifyAdminPassword(bob, "pw-b", "pw-new").x_LastPasswordChange);
                 Assert.True(BCrypt.Net.BCrypt.Verify("pw-new", facade.GetAdminByUserID(bob).Password));
                 facade.ResetAdminPassword(bob);
@@ -82,6 +83,7 @@ namespace SC.Server.Tests
                 Assert.Null(facade.GetAdminByUserID(admin.x_ID).x_LastLogon);
 
                 Assert.Equal(GlobalStrings.UserNotExist_Message, Assert.Throws<Exception>(() => facade.AdminLogon("nobody", "pw", "10.1.1.1")).Message);
+                Assert.Equal(GlobalStrings.UserNotExist_Message, Assert.Throws<Exception>(() => facade.AdminLogon("carol", "wrong", "10.1.1.1")).Message);
                 facade.EnableAdmin(stored, false);
                 Assert.Equal(string.Format(GlobalStrings.DisabledAccount_Message, "carol"), Assert.Throws<Exception>(() => facade.AdminLogon("carol", "pw", "10.1.1.1")).Message);
             }

@@ -567,6 +567,10 @@ namespace SC.Server.Business
                 if (!isDomainUser)
                 {
                     adminInfo = DataAccessHelper.GetObject<AdminInfo, string>(loginName, LinqQueries.CompiledQuery_GetAdminEntityByUserName);
+                    if (adminInfo != null && isRealLogon && !BCrypt.Net.BCrypt.Verify(pasword, adminInfo.Password))
+                    {
+                        adminInfo = null;
+                    }
                 }
                 else
                 {
@@ -775,6 +779,11 @@ namespace SC.Server.Business
                 if (adminEntity == null)
                 {
                     throw new Exception(GlobalStrings.UserOrGroupRemove_Message);
+                }
+
+                if (!BCrypt.Net.BCrypt.Verify(oldPassword, adminEntity.Password))
+                {
+                    throw new Exception("The old password is incorrect.");
                 }
 
                 AdminInfo adminInfo = new AdminInfo(adminEntity);
