@@ -307,7 +307,7 @@ namespace SC.Server.Business
                 {
                     Thread.Sleep(300);
                     // Remove threads that are finished batch deleting
-                    threads.RemoveAll(a => a.ThreadState == ThreadState.Stopped);
+                    threads.RemoveAll(a => (a.ThreadState & ThreadState.Stopped) != 0);
                 }
             }
             finally

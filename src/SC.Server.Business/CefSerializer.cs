@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml.Serialization;
@@ -59,6 +60,8 @@ namespace SC.Server.Business
 
             input = input.Replace("\\", "\\\\");
             input = input.Replace("|", "\\|");
+            input = input.Replace("\r", "\\r");
+            input = input.Replace("\n", "\\n");
             return input;
         }
         private static string escapeCefExtensionCharacters(string input)
@@ -70,6 +73,8 @@ namespace SC.Server.Business
             input = input.Replace("\\", "\\\\");
             input = input.Replace("=", "\\=");
             input = input.Replace(Environment.NewLine, "\\n");
+            input = input.Replace("\r", "\\r");
+            input = input.Replace("\n", "\\n");
             return input;
         }
 
@@ -143,8 +148,8 @@ namespace SC.Server.Business
             logText.AppendFormat("{0}={1} ", dvchost, escapeCefExtensionCharacters(clientSecurityLogInfo.HostName));
             logText.AppendFormat("{0}={1} ", deviceDnsDomain, escapeCefExtensionCharacters(clientSecurityLogInfo.Domain));
             logText.AppendFormat("{0}={1} ", deviceMacAddress, escapeCefExtensionCharacters(clientSecurityLogInfo.MacAddress));
-            logText.AppendFormat("{0}={1} ", dvc, clientSecurityLogInfo.IPAddress);
-            logText.AppendFormat("{0}={1} ", rt, clientSecurityLogInfo.Time.ToString("MMM dd yyyy HH:mm:ss K"));
+            logText.AppendFormat("{0}={1} ", dvc, escapeCefExtensionCharacters(clientSecurityLogInfo.IPAddress));
+            logText.AppendFormat("{0}={1} ", rt, clientSecurityLogInfo.Time.ToString("MMM dd yyyy HH:mm:ss K", CultureInfo.InvariantCulture));
             logText.AppendFormat("{0}={1} ", cn1, clientSecurityLogInfo.ObjectTypeScanned);
             logText.AppendFormat("{0}={1} ", cn1Label, "ObjectTypeScanned");
             logText.AppendFormat("{0}={1} ", cs6, escapeCefExtensionCharacters(clientSecurityLogInfo.ObjectScanned));

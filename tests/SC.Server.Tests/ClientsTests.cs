@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -295,6 +296,13 @@ namespace SC.Server.Tests
                     f.SetSyslogConfiguration(config);
                     f.AddSecurityLog(Threat(a, "MBAM", "Trojan.Cef", DateTime.Now), a);
                     Assert.Matches("^<34>1 .* SC-Server - - - CEF:0\\|Draberia\\|MBMC\\|[0-9.]+ MBAM:1.0\\|detected\\|Trojan.Cef\\|", Encoding.UTF8.GetString(listener.Receive(ref from)));
+                    ClientSecurityLogInfo lines = Threat(a, "MBAM", "Trojan\nForged", new DateTime(2024, 10, 3, 8, 5, 0));
+                    lines.Description = "one\rtwo\nthree";
+                    CultureInfo culture = CultureInfo.CurrentCulture;
+                    CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                    try { f.AddSecurityLog(lines, a); } finally { CultureInfo.CurrentCulture = culture; }
+                    string cef = Encoding.UTF8.GetString(listener.Receive(ref from));
+                    Assert.True(cef.Contains("|Trojan\\nForged|") && cef.Contains(" rt=Oct 03 2024 08:05:00 ") && cef.Contains(" msg=one\\rtwo\\nthree "), cef);
 
                     config.PayloadFormat = "JSON";
                     f.SetSyslogConfiguration(config);
