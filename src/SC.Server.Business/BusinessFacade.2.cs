@@ -81,7 +81,7 @@ namespace SC.Server.Business
                         command.Status = (byte)CommandStatusEnum.Finished;
                         command.FinishTime = finishTime;
                         command.ErrorCode = errorCode;
-                        command.ErrorMessage = string.Empty;
+                        command.ErrorMessage = errorMessage;
                     });
 
                     //if this command is get database version, need update the version property of client

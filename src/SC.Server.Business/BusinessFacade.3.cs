@@ -518,8 +518,7 @@ namespace SC.Server.Business
         private static int GetSettingValue(string setting)
         {
             int value = int.MinValue;
-            int.TryParse(setting, out value);
-            return value;
+            return int.TryParse(setting, out value) ? value : int.MinValue;
         }
 
         public ThreatDetectedThreshold GetThreatDetectedThreshold(AlertProducts product)
@@ -547,7 +546,7 @@ namespace SC.Server.Business
                             break;
                         }
 
-                        var data = appSettings.Split(',');
+                        var data = appSettings?.Split(',') ?? new string[0];
 
                         if (data.Length < 4)
                         {

@@ -501,7 +501,7 @@ namespace SC.Server.Business
                                 break;
                             case CommandTypeEnum.FlashScan:
                                 originalCommand = "flash scan";
-                                eventId = clientGroupFullPath == null ? AdminEventEnum.Command_SendCommand : AdminEventEnum.Client_SendFlashScan;
+                                eventId = clientGroupFullPath == null ? AdminEventEnum.Client_SendFlashScan : AdminEventEnum.Command_SendCommand;
                                 break;
                             default:
                                 break;

@@ -112,7 +112,7 @@ namespace SC.Server.Tests
             {
                 BusinessFacade facade = new BusinessFacade("tester", "127.0.0.1");
 
-                List<ClientInfo> clients = Import(facade);
+                List<ClientInfo> clients = Import(facade, new OrganizationUnit { Name = "sub.sc.test", Guid = Guid.NewGuid(), IsVirtualRoot = true });
 
                 ClientGroupInfo domain = facade.GetClientGroupInfo(null).ChildGroupInfo.Single(g => g.ID == Domain);
                 Assert.Equal("DOMAIN", domain.ClientGroupType);
@@ -196,12 +196,16 @@ namespace SC.Server.Tests
             return add;
         }
 
-        private static List<ClientInfo> Import(BusinessFacade facade)
+        private static List<ClientInfo> Import(BusinessFacade facade, OrganizationUnit firstChild = null)
         {
             OrganizationUnit tree;
             using (ADHelper ad = new ADHelper("sc.test", Query, QueryPass))
             {
                 tree = ad.GetOUTree(false);
+            }
+            if (firstChild != null)
+            {
+                tree.Children.Insert(0, firstChild);
             }
             List<ClientGroupInfo> groups = new List<ClientGroupInfo>();
             return facade.ImportOUToClientGroup(new ADDomain { Name = "sc.test", FlatName = "SC" }, Query, QueryPass, tree,

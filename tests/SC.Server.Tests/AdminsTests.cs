@@ -234,6 +234,11 @@ namespace SC.Server.Tests
                 Assert.Equal(new[] { 3, 30, 2, 8 }, new[] { mbae.MaxAlertPerTrunk, mbae.TrunkPeriod, mbae.MinAlertInterval, mbae.MaxEventDisplayedPerAlert });
                 Assert.Equal(new[] { 10, 60, 5, 20 }, new[] { mbam.MaxAlertPerTrunk, mbam.TrunkPeriod, mbam.MinAlertInterval, mbam.MaxEventDisplayedPerAlert });
                 Assert.Contains("AlertMBAEThreatDetectedThreshold\" value=\"3,30,2,8\"", File.ReadAllText(configFile));
+                Configuration config = ConfigurationManager.OpenExeConfiguration(Utility.GetServicePath("mbMgmtSvc"));
+                config.AppSettings.Settings.Remove("AlertMBRWThreatDetectedThreshold");
+                config.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection("appSettings");
+                Assert.Equal(0, facade.GetThreatDetectedThreshold(AlertProducts.MBRW).MaxAlertPerTrunk);
                 Assert.Throws<ArgumentOutOfRangeException>(() => facade.SetThreatDetectedThreshold(new ThreatDetectedThreshold(), AlertProducts.AP_None));
             }
             finally

@@ -273,6 +273,10 @@ namespace SC.Server.Tests
                 f.AddSecurityLog(Threat(b, "MBAM", "T4", day), b);
                 f.DeleteAllClientLog();
                 Assert.Equal("|00", left());
+                ClientSecurityLogInfo bare = Threat(a, "MBAE", "E2", day);
+                bare.ApplicationFullPath = bare.Description = bare.Payload = bare.PayloadProc = null;
+                f.AddSecurityLog(bare, a);
+                Assert.Equal("E2", names(all, "MBAE"));
                 Assert.Contains("Clear client [PC-B] security logs.", AdminLog(f));
             }
         }
@@ -344,7 +348,8 @@ namespace SC.Server.Tests
                 Func<CommandTypeEnum, bool> finished = type => DataAccessHelper.GetList<CommandInfo>(ctx => ctx.Set<CommandInfo>()).Single(c => c.CommandType == (byte)type).isFinished;
                 Assert.Equal(new object[] { 0, "v2024.05", b.x_ID, false }, new object[] { f.GetScanningCommandCountByClient(a.x_ID),
                     f.GetClientByID(a.x_ID).DatabaseVersion, Assert.Single(f.GetHasCommandClient()), finished(CommandTypeEnum.FullScan) });
-                f.FinishCommand(b.x_ID, CommandTypeEnum.FullScan, commandsB[0].ClientCommandID, DateTime.Now, DateTime.Now, 0, "");
+                f.FinishCommand(b.x_ID, CommandTypeEnum.FullScan, commandsB[0].ClientCommandID, DateTime.Now, DateTime.Now, 5, "Access denied");
+                Assert.Equal("Access denied", DataAccessHelper.GetList<CommandToClientInfo>(ctx => ctx.Set<CommandToClientInfo>()).Single(c => c.ID == commandsB[0].ClientCommandID).ErrorMessage);
                 Assert.Equal(new[] { true, false }, new[] { finished(CommandTypeEnum.FullScan), finished(CommandTypeEnum.GetDBVersion) });
                 Assert.Contains("Send full scan command to clients [PC-A,PC-B].", AdminLog(f));
             }

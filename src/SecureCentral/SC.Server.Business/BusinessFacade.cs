@@ -83,7 +83,7 @@ namespace SC.Server.Business
                 }
                 if (ouList[i].IsVirtualRoot)
                 {
-                    return;
+                    continue;
                 }
                 ClientGroupInfo clientGroupInfo = new ClientGroupInfo();
                 clientGroupInfo.ID = ouList[i].Guid;

@@ -552,22 +552,22 @@ namespace SC.Server.Business
             }
             else
             {
-                if (clientSecurityLogInfo.ApplicationFullPath.Length > 512)
+                if (clientSecurityLogInfo.ApplicationFullPath?.Length > 512)
                 {
                     clientSecurityLogInfo.ApplicationFullPath = clientSecurityLogInfo.ApplicationFullPath.Substring(0, 509) + "...";
                 }
-                if (clientSecurityLogInfo.Description.Length > 512)
+                if (clientSecurityLogInfo.Description?.Length > 512)
                 {
                     clientSecurityLogInfo.Description = clientSecurityLogInfo.Description.Substring(0, 509) + "...";
                 }
-                if (clientSecurityLogInfo.Payload.Length > 256)
+                if (clientSecurityLogInfo.Payload?.Length > 256)
                 {
                     string temp = clientSecurityLogInfo.Payload.Substring(0, 253) + "...";
                     //There are two fields stores Payload
                     clientSecurityLogInfo.Payload = temp;
                     clientSecurityLogInfo.ObjectScanned = temp;
                 }
-                if (clientSecurityLogInfo.PayloadProc.Length > 256)
+                if (clientSecurityLogInfo.PayloadProc?.Length > 256)
                 {
                     clientSecurityLogInfo.PayloadProc = clientSecurityLogInfo.PayloadProc.Substring(0, 253) + "...";
                 }
