@@ -13,6 +13,7 @@ namespace SC.Common
         public const string UserOrGroupRemove_Message = "The user or group has been removed.";
         public const string ServerNotInDomain_Message = "The server is not in a domain, so domain accounts cannot log on.";
         public const string UserNotExist_Message = "The user does not exist.";
+        public const string OldPasswordInvalid_Message = "The old password is incorrect.";
         public const string DisabledAccount_Message = "The account \"{0}\" is disabled.";
         public const string SetDomainAccount_Message = "The server is not in a domain, so a domain query account cannot be set.";
         public const string ValidateDomain_Message = "\"{0}\" is not a valid domain account. Use the form DOMAIN\\user or user@domain.";

@@ -45,7 +45,7 @@ namespace SC.Server.Tests
                 Assert.True(facade.GetAdminByUserID(alice).IsEnabled);
 
                 facade.RenameAdmin(bob, "robert");
-                Assert.Throws<Exception>(() => facade.ModifyAdminPassword(bob, "wrong", "pw-new"));
+                Assert.Equal(GlobalStrings.OldPasswordInvalid_Message, Assert.Throws<Exception>(() => facade.ModifyAdminPassword(bob, "wrong", "pw-new")).Message);
                 Assert.NotNull(facade.ModifyAdminPassword(bob, "pw-b", "pw-new").x_LastPasswordChange);
                 Assert.True(BCrypt.Net.BCrypt.Verify("pw-new", facade.GetAdminByUserID(bob).Password));
                 facade.ResetAdminPassword(bob);

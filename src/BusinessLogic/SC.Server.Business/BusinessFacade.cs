@@ -783,7 +783,7 @@ namespace SC.Server.Business
 
                 if (!BCrypt.Net.BCrypt.Verify(oldPassword, adminEntity.Password))
                 {
-                    throw new Exception("The old password is incorrect.");
+                    throw new Exception(GlobalStrings.OldPasswordInvalid_Message);
                 }
 
                 AdminInfo adminInfo = new AdminInfo(adminEntity);
