@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Runtime.ExceptionServices;
 using System.Reflection;
 using System.Collections;
 using System.Diagnostics;
@@ -20,6 +21,7 @@ namespace SC.Server.WindowsService
         private static volatile ClientCache instance;
         private static object syncRoot = new Object();
         private static ManualResetEvent initializationEvent = new ManualResetEvent(false);
+        private static ExceptionDispatchInfo initializationError;
         private const int secondsPerMinute = 60;
         private const int secondsPerHour = 3600;
 
@@ -56,7 +58,7 @@ namespace SC.Server.WindowsService
                 {
                     try
                     {
-                        return Convert.ToInt32(ConfigurationManager.AppSettings[localInterval.ToString()]);
+                        return int.Parse(ConfigurationManager.AppSettings[localInterval.ToString()]);
                     }
                     catch
                     {
@@ -81,6 +83,8 @@ namespace SC.Server.WindowsService
                 // reset (timeout) or not. We only need to ensure that the signaling has been
                 // done in a thread safe manner.
                 initializationEvent.WaitOne();
+                if (initializationError != null)
+                    initializationError.Throw();
                 return instance;
             }
         }
@@ -94,7 +98,14 @@ namespace SC.Server.WindowsService
         {
             CurrentHeartbeatIntervals = new ConcurrentDictionary<HeartbeatIntervals, int>();
             LoadIntervals();
-            instance = new ClientCache();
+            try
+            {
+                instance = new ClientCache();
+            }
+            catch (Exception ex)
+            {
+                initializationError = ExceptionDispatchInfo.Capture(ex);
+            }
             initializationEvent.Set();
         }
 
@@ -263,7 +274,7 @@ namespace SC.Server.WindowsService
                 else if(communicationInterval >= secondsPerMinute)
                     communicationInterval += 10;
                 else
-                    communicationInterval *= 4;
+                    communicationInterval = Math.Max(communicationInterval, 1) * 4;
             }
             catch (Exception ex)
             {
@@ -343,13 +354,13 @@ namespace SC.Server.WindowsService
 
         public void Reload()
         {
-            ClientList = new ConcurrentDictionary<Guid, ClientInfo>(Facade.GetClientStatus());
-            CommunicationInterval.Clear();
-            HasCommandList.Clear();
-            TotalClientList.Clear();
-            OnlineClientList.Clear();
             lock (syncRoot)
             {
+                ClientList = new ConcurrentDictionary<Guid, ClientInfo>(Facade.GetClientStatus());
+                CommunicationInterval.Clear();
+                HasCommandList.Clear();
+                TotalClientList.Clear();
+                OnlineClientList.Clear();
                 foreach (var item in ClientList)
                 {
                     var groupID = item.Value.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : item.Value.GroupID.Value;
@@ -365,16 +376,16 @@ namespace SC.Server.WindowsService
                         }
                     }
                 }
-            }
-            foreach (var clientid in Facade.GetHasCommandClient())
-            {
-                SetCommandFlagToClient(clientid);
-            }
-            ClientLastAccessList.Clear();
-            ClientLastAccessList = new SynchronizedCollection<ClientLastSeen>();
-            foreach (var seenInfo in Facade.GetClientLastSeen())
-            {
-                ClientLastAccessList.Add(seenInfo);
+                foreach (var clientid in Facade.GetHasCommandClient())
+                {
+                    SetCommandFlagToClient(clientid);
+                }
+                ClientLastAccessList.Clear();
+                ClientLastAccessList = new SynchronizedCollection<ClientLastSeen>();
+                foreach (var seenInfo in Facade.GetClientLastSeen())
+                {
+                    ClientLastAccessList.Add(seenInfo);
+                }
             }
 
             // remove client that has been removed
@@ -547,15 +558,22 @@ namespace SC.Server.WindowsService
                 var oldStatus = (StatusEnum)client.x_Status;
 
                 Logger.Instance.Debug(string.Format("Setting status for {0} - old: {1}, new: {2}", client.HostName, oldStatus, status));
-                var groupID = client.GroupID.Value;
+                var groupID = client.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : client.GroupID.Value;
                 if (oldStatus == StatusEnum.Offline && status != StatusEnum.Offline)
                 {
                     //Need to recalc client interval, add client to CommunicationInterval && LastAccessList && HasCommandList
                     // Used for client come online when WCF is still running.
                     Logger.Instance.Debug(string.Format("{0} was offline and is now online, reestablish its cache", client.HostName));
+                    Guid newPolicyID;
+                    var hasNewPolicy = UndeployClientPolicyList.TryGetValue(clientID, out newPolicyID);
+                    var hasCommand = GetCommandFlagFromClient(clientID);
                     RemoveClientFromCache(clientID);
                     client.x_Status = (byte)status;
                     AddClientToCache(client);
+                    if (hasNewPolicy)
+                        UndeployClientPolicyList.TryAdd(clientID, newPolicyID);
+                    if (hasCommand)
+                        SetCommandFlagToClient(clientID);
                 }
                 else if (oldStatus != StatusEnum.Offline && status == StatusEnum.Offline)
                 {
@@ -654,7 +672,7 @@ namespace SC.Server.WindowsService
                     ClientLastAccessList.Add(Facade.AddClientLastSeen(newClient));
 
                     // Add client to group
-                    var groupID = client.GroupID.Value;
+                    var groupID = client.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : client.GroupID.Value;
 
                     // delete disable
                     if (client.x_Status != (byte)StatusEnum.Disable)
@@ -682,7 +700,7 @@ namespace SC.Server.WindowsService
         /// <param name="clientId"></param>
         private void RemoveFromLastSeen(Guid clientId)
         {
-            lock (removeLastSeenLock)
+            lock (syncRoot)
             {
                 Logger.Instance.Debug(string.Format("About to remove {0} from the last seen cache", clientId.ToString()));
                 var lastSeen = ClientLastAccessList.Where(w => w.ClientID == clientId).FirstOrDefault();
@@ -716,9 +734,9 @@ namespace SC.Server.WindowsService
                 {
                     RemoveFromLastSeen(clientID);
                 }
-                catch 
+                catch (Exception ex)
                 {
-                    Logger.Instance.Debug("Client is already removed from last seen");
+                    Logger.Instance.Error(string.Format("Unable to remove {0} from last seen {1}", clientID, ex));
                 }
                 
                 HasCommandList.TryRemove(clientID, out tmpBool);
@@ -726,7 +744,7 @@ namespace SC.Server.WindowsService
                 // Remove client in group
                 if (temClient != null)
                 {
-                    var groupID = temClient.GroupID.Value;
+                    var groupID = temClient.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : temClient.GroupID.Value;
                     if (temClient.x_Status != (byte)StatusEnum.Disable && TotalClientList.ContainsKey(groupID) && TotalClientList[groupID] > 0)
                     {
                         TotalClientList[groupID]--;
@@ -765,9 +783,17 @@ namespace SC.Server.WindowsService
                         {
                             TotalClientList.AddOrUpdate(newGroudID, 1, (key, oldValue1) => oldValue1 + 1);
                         }
+                        else if (oldStatus != StatusEnum.Disable && newStatus == StatusEnum.Disable && TotalClientList.ContainsKey(oldGroupID) && TotalClientList[oldGroupID] > 0)
+                        {
+                            TotalClientList[oldGroupID]--;
+                        }
                         if (oldStatus == StatusEnum.Offline && newStatus != StatusEnum.Offline)
                         {
                             OnlineClientList.AddOrUpdate(newGroudID, 1, (key, oldValue1) => oldValue1 + 1);
+                        }
+                        else if (oldStatus != StatusEnum.Offline && newStatus == StatusEnum.Offline && OnlineClientList.ContainsKey(oldGroupID) && OnlineClientList[oldGroupID] > 0)
+                        {
+                            OnlineClientList[oldGroupID]--;
                         }
                     }
                     else
@@ -816,7 +842,7 @@ namespace SC.Server.WindowsService
                     last => last.ClientID, 
                     clients => clients.Value.x_ID,
                     (last, clients) => new { last = last, clients = clients})
-                    .Where(a => (a.clients.Value.x_Status != (byte)StatusEnum.Disable) && 
+                    .Where(a => (a.clients.Value.x_Status != (byte)StatusEnum.Disable) && (a.clients.Value.x_Status != (byte)StatusEnum.Offline) &&
                         (DateTime.Now > a.last.NextExpectedCheckIn )).Select(a => a.last).ToArray();
             }
 
@@ -850,7 +876,7 @@ namespace SC.Server.WindowsService
                 {
                     Facade.UpdateClientStatus(thisId, StatusEnum.Offline);
                     ClientList[thisId].x_Status = (byte)StatusEnum.Offline;
-                    var thisGroupID = ClientList[thisId].GroupID.Value;
+                    var thisGroupID = ClientList[thisId].GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : ClientList[thisId].GroupID.Value;
                     lock (syncRoot)
                     {
                         if (OnlineClientList.ContainsKey(thisGroupID) && OnlineClientList[thisGroupID] > 0)

@@ -108,8 +108,13 @@ namespace SC.Server.Tests
                 cache.SetClientStatus(b.x_ID, StatusEnum.Scanning);
                 cache.StatisticClientStatus(DateTime.Now);
                 Assert.Equal(new[] { 1, 2 }, new[] { cache.GetOnlineClientCountByGroup(new List<Guid> { Ungrouped }), cache.GetTotalClientCountByGroup(new List<Guid> { Ungrouped }) });
+                Guid pending = f.CreatePolicy(new PolicyContentInfo { Name = "Pending", IsEnabled = true, Priority = 1 }).PolicyContent.x_ID;
+                cache.ResetClientPolicyID(new List<Guid> { a.x_ID }, pending, 1, true);
+                cache.SetCommandFlagToClient(a.x_ID);
                 f.UpdateClientStatus(a.x_ID, StatusEnum.Online);
                 cache.SetClientStatus(a.x_ID, StatusEnum.Online);
+                Assert.Equal(new object[] { pending, true }, new object[] { cache.GetClientNewPolicyID(a.x_ID), cache.GetCommandFlagFromClient(a.x_ID) });
+                cache.UnsetCommandFlagToClient(a.x_ID);
                 Assert.Equal(new[] { 2, 2 }, new[] { cache.GetOnlineClientCountByGroup(new List<Guid> { Ungrouped }), cache.GetTotalClientCountByGroup(new List<Guid> { Ungrouped }) });
                 Assert.Equal(new[] { StatusEnum.Online, StatusEnum.Scanning }, new[] { cache.GetClientStatus(a.x_ID), cache.GetClientStatus(b.x_ID) });
                 Assert.Equal(2, f.GetClientLastSeen().Count);

@@ -46,7 +46,8 @@ namespace SC.Server.WindowsService
                 // Get policy list
                 PolicyCollection policyCollection = businessFacade.GetPolicyList();
 
-                policyList = policyCollection.PolicyInfoList.ToDictionary(policy => policy.PolicyContent.x_ID);
+                lock (syncRoot)
+                    policyList = policyCollection.PolicyInfoList.ToDictionary(policy => policy.PolicyContent.x_ID);
                 defaultPolicy = policyCollection.DefaultPolicy;
             }
             catch (Exception ex)
@@ -78,10 +79,11 @@ namespace SC.Server.WindowsService
 
         public void AddPolicyToCache(PolicyInfo policy)
         {
-            if (!policyList.ContainsKey(policy.PolicyContent.x_ID))
-            {
-                policyList.Add(policy.PolicyContent.x_ID, policy);
-            }
+            lock (syncRoot)
+                if (!policyList.ContainsKey(policy.PolicyContent.x_ID))
+                {
+                    policyList = new Dictionary<Guid, PolicyInfo>(policyList) { { policy.PolicyContent.x_ID, policy } };
+                }
         }
 
         public void ModifyPolicyInCache(PolicyContentInfo policy)
@@ -125,7 +127,8 @@ namespace SC.Server.WindowsService
 
         public void RemovePolicyFromCache(Guid policyID)
         {
-            policyList.Remove(policyID);
+            lock (syncRoot)
+                policyList = policyList.Where(policy => policy.Key != policyID).ToDictionary(policy => policy.Key, policy => policy.Value);
         }
 
         public void SetDefaultPolicy(Guid policyID)
@@ -236,7 +239,7 @@ namespace SC.Server.WindowsService
                         case DeploymentClientEnum.Hostname:
                             // Check Hostname
                             string hostName = deploymentClient.BaseName.Replace("*", ".*");
-                            hostName = hostName.Replace("?", ".?");
+                            hostName = hostName.Replace("?", ".");
                             hostName = "^" + hostName + "$";
                             if (Regex.IsMatch(client.HostName, hostName, RegexOptions.IgnoreCase))
                             {
@@ -246,7 +249,7 @@ namespace SC.Server.WindowsService
                         case DeploymentClientEnum.Domain:
                             // Check Domain
                             string domain = deploymentClient.BaseName.Replace("*", ".*");
-                            domain = domain.Replace("?", ".?");
+                            domain = domain.Replace("?", ".");
                             domain = "^" + domain + "$";
                             if (Regex.IsMatch(client.Domain, domain, RegexOptions.IgnoreCase))
                             {
@@ -296,7 +299,7 @@ namespace SC.Server.WindowsService
                         case DeploymentClientEnum.Hostname:
                             // Check Hostname
                             string hostName = deploymentClient.BaseName.Replace("*", ".*");
-                            hostName = hostName.Replace("?", ".?");
+                            hostName = hostName.Replace("?", ".");
                             hostName = "^" + hostName + "$";
                             if (Regex.IsMatch(client.HostName, hostName, RegexOptions.IgnoreCase))
                             {
@@ -306,7 +309,7 @@ namespace SC.Server.WindowsService
                         case DeploymentClientEnum.Domain:
                             // Check Domain
                             string domain = deploymentClient.BaseName.Replace("*", ".*");
-                            domain = domain.Replace("?", ".?");
+                            domain = domain.Replace("?", ".");
                             domain = "^" + domain + "$";
                             if (Regex.IsMatch(client.Domain, domain, RegexOptions.IgnoreCase))
                             {

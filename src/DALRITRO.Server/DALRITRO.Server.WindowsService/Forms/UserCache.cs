@@ -93,7 +93,7 @@ namespace SC.Server.WindowsService
                         userGroupRoleList.TryUpdate(userID, role, prevRole);
                     }
 
-                    return managedGroupList[userID];
+                    return groupList;
                 }
 
                 if (groupList != null)
@@ -202,7 +202,8 @@ namespace SC.Server.WindowsService
             }
 
             //remove from all id
-            _allGroupIDList.Remove(groupID);
+            lock (syncRoot)
+                _allGroupIDList = _allGroupIDList.Where(id => id != groupID).ToList();
         }
 
         public void AddGroup(Guid groupID, Guid parentID)
@@ -220,7 +221,8 @@ namespace SC.Server.WindowsService
             }
 
             //add to all id
-            _allGroupIDList.Add(groupID);
+            lock (syncRoot)
+                _allGroupIDList = new List<Guid>(_allGroupIDList) { groupID };
         }
 
         public void MoveGroup(ClientGroupInfo currentGroup, ClientGroupInfo targetGroup)
@@ -228,18 +230,21 @@ namespace SC.Server.WindowsService
             // Check whether moved group is subgroup of a managed group for each user
             foreach (List<Guid> groupIDList in managedGroupList.Values)
             {
-                Boolean isParentExist = groupIDList.Contains(currentGroup.PID);
-                Boolean isTargetParentExist = groupIDList.Contains(targetGroup.ID);
-
-                if (isParentExist != isTargetParentExist)
+                lock (syncRoot)
                 {
-                    if (isParentExist && !isTargetParentExist)
+                    Boolean isParentExist = groupIDList.Contains(currentGroup.PID);
+                    Boolean isTargetParentExist = groupIDList.Contains(targetGroup.ID);
+
+                    if (isParentExist != isTargetParentExist)
                     {
-                        groupIDList.Remove(currentGroup.ID);
-                    }
-                    else if (!isParentExist & isTargetParentExist)
-                    {
-                        groupIDList.Add(currentGroup.ID);
+                        if (isParentExist && !isTargetParentExist)
+                        {
+                            groupIDList.Remove(currentGroup.ID);
+                        }
+                        else if (!isParentExist & isTargetParentExist)
+                        {
+                            groupIDList.Add(currentGroup.ID);
+                        }
                     }
                 }
             }
