@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 namespace SC.Common
 {
     /// <summary>
-    /// Active Directory over LDAP, bound (simple bind) as the account the caller gives. The setting DomainController
+    /// Active Directory over LDAP, bound (simple bind over StartTLS) as the account the caller gives. The setting DomainController
     /// ("host:port") names the directory; without it the domain name is the server.
     /// </summary>
     public class ADHelper : IDisposable
@@ -183,7 +183,7 @@ namespace SC.Common
         }
 
         /// <summary>
-        /// Connects and binds as the account (DOMAIN\name or name@domain, as AD takes them), then reads its entry.
+        /// Connects, starts TLS and binds as the account (DOMAIN\name or name@domain, as AD takes them), then reads its entry.
         /// A directory that takes only a DN as the bind name (OpenLDAP) gets the DN of the entry found by that name.
         /// False if there is no such account or the password is wrong.
         /// </summary>
@@ -200,6 +200,7 @@ namespace SC.Common
             try
             {
                 connection.Bind();
+                connection.SessionOptions.StartTransportLayerSecurity(null);
                 SearchResultEntry root = Search("", "(objectClass=*)", SearchScope.Base,
                     "defaultNamingContext", "configurationNamingContext", "namingContexts").Single();
                 baseDN = Value(root, "defaultNamingContext") ?? Value(root, "namingContexts");

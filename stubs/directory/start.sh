@@ -2,17 +2,23 @@
 # Stands in for Active Directory: OpenLDAP's slapd serving the domain sc.test (NetBIOS SC) from seed.ldif on ldap://127.0.0.1:3890,
 # with Debian's schemas core, cosine, inetorgperson, nis and msuser. Installs slapd/ldap-utils if absent, builds a private config and
 # database under $SC_DIRECTORY_DIR (default /tmp/sc-directory), starts slapd and exits once it answers. Does nothing if it already answers.
+# It serves StartTLS with a self-signed certificate for 127.0.0.1 that the machine trusts as a domain machine trusts its domain's CA
+# (added to the system CA bundle, which libldap reads).
 # The directory's administrator (the tests change the directory as it): cn=admin,dc=sc,dc=test / Admin#2024.
 set -e
 URL=ldap://127.0.0.1:3890
 HERE=$(cd "$(dirname "$0")" && pwd)
 DIR=${SC_DIRECTORY_DIR:-/tmp/sc-directory}
-answers() { ldapwhoami -x -H "$URL" -D cn=admin,dc=sc,dc=test -w 'Admin#2024' >/dev/null 2>&1; }
+answers() { ldapwhoami -x -ZZ -H "$URL" -D cn=admin,dc=sc,dc=test -w 'Admin#2024' >/dev/null 2>&1; }
 
 if [ ! -x /usr/sbin/slapd ] || ! command -v ldapsearch >/dev/null; then
   echo "slapd slapd/no_configuration boolean true" | debconf-set-selections
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq slapd ldap-utils >/dev/null \
     || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq slapd ldap-utils >/dev/null; }
+fi
+if ! command -v openssl >/dev/null; then
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq openssl >/dev/null \
+    || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq openssl >/dev/null; }
 fi
 answers && exit 0
 
@@ -21,6 +27,11 @@ if [ -f "$DIR/slapd.pid" ] && kill -0 "$(cat "$DIR/slapd.pid")" 2>/dev/null; the
 fi
 rm -rf "$DIR"
 mkdir -p "$DIR/db"
+
+(umask 077 && openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
+  -addext "subjectAltName=IP:127.0.0.1,DNS:localhost" -keyout "$DIR/slapd.key" -out "$DIR/slapd.crt" 2>/dev/null)
+install -m 644 "$DIR/slapd.crt" /usr/local/share/ca-certificates/sc-directory.crt
+update-ca-certificates >/dev/null 2>&1
 
 # AD matches these names case-insensitively and finds objects by objectGUID; msuser.schema gives them no equality rule.
 sed -e "/NAME 'sAMAccountName'/a\\	EQUALITY caseIgnoreMatch" \
@@ -36,6 +47,8 @@ include /etc/ldap/schema/nis.schema
 include $DIR/msuser.schema
 pidfile $DIR/slapd.pid
 argsfile $DIR/slapd.args
+TLSCertificateFile $DIR/slapd.crt
+TLSCertificateKeyFile $DIR/slapd.key
 modulepath /usr/lib/ldap
 moduleload back_mdb
 database mdb
