@@ -118,7 +118,7 @@ namespace SC.Server.DataAccess
         private static IQueryable<ClientSecurityLogInfo> SecurityLogsOfGroup(ScDataContext ctx, ClientSecurityLogSearchFilter filter, string licenseType, bool isAllGroups)
         {
             IQueryable<ClientSecurityLogInfo> logs = ctx.Set<ClientSecurityLogInfo>();
-            if (filter.GroupID.Value != LinqQueries.AllClients)
+            if (filter.GroupID.HasValue && filter.GroupID.Value != LinqQueries.AllClients)
             {
                 List<Guid> clients = LinqQueries.ClientsOfGroup(ctx, filter.GroupID.Value, isAllGroups).Select(c => c.x_ID).ToList();
                 logs = logs.Where(l => clients.Contains(l.ClientID));

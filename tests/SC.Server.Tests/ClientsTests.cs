@@ -259,6 +259,7 @@ namespace SC.Server.Tests
                 Assert.Equal(256, f.GetSecurityLogListByCondition(new LogFilter { ClientID = a.x_ID }, null, false, 1, 10, "MBAE", true).Single().Payload.Length);
                 Assert.Equal(new[] { 4, 2, -1 }, new[] { f.GetSecurityLogCountByCondition(all, "MBAM,MBAE,MBRW", true),
                     f.GetSecurityLogCountByCondition(new LogFilter { GroupID = g }, "MBAM,MBRW", true), f.GetSecurityLogCountByCondition(new LogFilter { ClientID = a.x_ID }, "MBAM", true) });
+                Assert.Equal(4, AdvancedQueries.GetSecurityLogCountByCondition(new LogFilter(), "MBAM,MBAE,MBRW", true));
                 ClientSecurityLogInfo bad = Threat(a, "MBAM", "Bad", day);
                 bad.ThreatLevel = 7;
                 Assert.Throws<Exception>(() => f.AddSecurityLog(bad, a));
