@@ -428,7 +428,7 @@ namespace SC.Server.DataAccess
             }
         }
 
-        /// <summary>0: the query found a row; 3: the database file does not exist; 4: no matching row; 5: any other failure.
+        /// <summary>0: the query found a row; 3: the database file does not exist; 4: no matching row or table; 5: any other failure.
         /// (1 and 2, server address and login, have no SQLite counterpart.)</summary>
         public static int TestConnection<T>(string connectionString, string sql, params object[] args) where T : class
         {
@@ -441,8 +441,9 @@ namespace SC.Server.DataAccess
                 }
                 return ExecuteQuery<T>(connectionString, sql, args) != null ? 0 : 4;
             }
-            catch (SqliteException)
+            catch (SqliteException ex) when (ex.SqliteErrorCode == 1)
             {
+                // SQLITE_ERROR: no such table or column, a database without the Security schema.
                 return 4;
             }
             catch (Exception)
