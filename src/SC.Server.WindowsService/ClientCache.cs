@@ -13,6 +13,7 @@ using SC.Common;
 using SC.Server.Model;
 using System.Data;
 using SC.Server.Business;
+using SC.Server.DataAccess;
 
 namespace SC.Server.WindowsService
 {
@@ -558,7 +559,7 @@ namespace SC.Server.WindowsService
                 var oldStatus = (StatusEnum)client.x_Status;
 
                 Logger.Instance.Debug(string.Format("Setting status for {0} - old: {1}, new: {2}", client.HostName, oldStatus, status));
-                var groupID = client.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : client.GroupID.Value;
+                var groupID = client.GroupID ?? LinqQueries.UngroupedClients;
                 if (oldStatus == StatusEnum.Offline && status != StatusEnum.Offline)
                 {
                     //Need to recalc client interval, add client to CommunicationInterval && LastAccessList && HasCommandList
@@ -672,7 +673,7 @@ namespace SC.Server.WindowsService
                     ClientLastAccessList.Add(Facade.AddClientLastSeen(newClient));
 
                     // Add client to group
-                    var groupID = client.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : client.GroupID.Value;
+                    var groupID = client.GroupID ?? LinqQueries.UngroupedClients;
 
                     // delete disable
                     if (client.x_Status != (byte)StatusEnum.Disable)
@@ -692,8 +693,6 @@ namespace SC.Server.WindowsService
             }
         }
 
-        private object removeLastSeenLock = new Object();
-        
         /// <summary>
         /// Remove from last seen
         /// </summary>
@@ -744,7 +743,7 @@ namespace SC.Server.WindowsService
                 // Remove client in group
                 if (temClient != null)
                 {
-                    var groupID = temClient.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : temClient.GroupID.Value;
+                    var groupID = temClient.GroupID ?? LinqQueries.UngroupedClients;
                     if (temClient.x_Status != (byte)StatusEnum.Disable && TotalClientList.ContainsKey(groupID) && TotalClientList[groupID] > 0)
                     {
                         TotalClientList[groupID]--;
@@ -876,7 +875,7 @@ namespace SC.Server.WindowsService
                 {
                     Facade.UpdateClientStatus(thisId, StatusEnum.Offline);
                     ClientList[thisId].x_Status = (byte)StatusEnum.Offline;
-                    var thisGroupID = ClientList[thisId].GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : ClientList[thisId].GroupID.Value;
+                    var thisGroupID = ClientList[thisId].GroupID ?? LinqQueries.UngroupedClients;
                     lock (syncRoot)
                     {
                         if (OnlineClientList.ContainsKey(thisGroupID) && OnlineClientList[thisGroupID] > 0)

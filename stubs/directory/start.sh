@@ -1,6 +1,6 @@
 #!/bin/bash
 # Stands in for Active Directory: OpenLDAP's slapd serving the domain sc.test (NetBIOS SC) from seed.ldif on ldap://127.0.0.1:3890,
-# with Debian's schemas core, cosine, inetorgperson, nis and msuser. Installs slapd/ldap-utils if absent, builds a private config and
+# with Debian's schemas core, cosine, inetorgperson, nis and msuser. Installs slapd/ldap-utils/openssl if absent, builds a private config and
 # database under $SC_DIRECTORY_DIR (default /tmp/sc-directory), starts slapd and exits once it answers. Does nothing if it already answers.
 # It serves StartTLS with a self-signed certificate for 127.0.0.1 that the machine trusts as a domain machine trusts its domain's CA
 # (added to the system CA bundle, which libldap reads).
@@ -11,14 +11,10 @@ HERE=$(cd "$(dirname "$0")" && pwd)
 DIR=${SC_DIRECTORY_DIR:-/tmp/sc-directory}
 answers() { ldapwhoami -x -ZZ -H "$URL" -D cn=admin,dc=sc,dc=test -w 'Admin#2024' >/dev/null 2>&1; }
 
-if [ ! -x /usr/sbin/slapd ] || ! command -v ldapsearch >/dev/null; then
+if [ ! -x /usr/sbin/slapd ] || ! command -v ldapsearch >/dev/null || ! command -v openssl >/dev/null; then
   echo "slapd slapd/no_configuration boolean true" | debconf-set-selections
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq slapd ldap-utils >/dev/null \
-    || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq slapd ldap-utils >/dev/null; }
-fi
-if ! command -v openssl >/dev/null; then
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq openssl >/dev/null \
-    || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq openssl >/dev/null; }
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq slapd ldap-utils openssl >/dev/null \
+    || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq slapd ldap-utils openssl >/dev/null; }
 fi
 answers && exit 0
 
