@@ -55,7 +55,7 @@ namespace SC.Server.Business.Licensing
             Bind<IDbLicenseRepository>().To<LocalLicenseRepository>().InSingletonScope().Named("LocalLicenseRepository");
 
             Bind<IMachineIDGetter>().To<UniqueMachineIDGetter>().InSingletonScope().Named("UniqueMachineIDGetter");
-            Bind<IWebProxyFactory>().To<PELMEZAWebProxyFactory>().InSingletonScope().Named("PELMEZAWebProxyFactory");
+            Bind<IWebProxyFactory>().To<WebProxyFactory>().InSingletonScope().Named("WebProxyFactory");
 
             Bind<IProductSeatCounter>().To<ProductClientSeatCounter>().InSingletonScope().Named("ProductClientSeatCounter");
         }

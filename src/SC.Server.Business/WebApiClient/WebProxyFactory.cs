@@ -7,7 +7,7 @@ namespace SC.Server.Business.WebApiClient
     /// <summary>
     /// The web proxy named by the setting ProxyAddress; none when the setting is empty.
     /// </summary>
-    public class PELMEZAWebProxyFactory : IWebProxyFactory
+    public class WebProxyFactory : IWebProxyFactory
     {
         private const string ProxyAddressSetting = "ProxyAddress";
 
