@@ -125,15 +125,15 @@ namespace SC.Server.Business
             logText.Append(escapeCefHeaderCharacters(clientSecurityLogInfo.ThreatName));
             logText.Append("|");
             // Valid values for Severity: [0-10]
-            switch (clientSecurityLogInfo.ThreatLevel)
+            switch ((ThreatLevelEnum)clientSecurityLogInfo.ThreatLevel)
             {
-                case 0:
+                case ThreatLevelEnum.Minor:
                     logText.Append("1");
                     break;
-                case 1:
+                case ThreatLevelEnum.Moderate:
                     logText.Append("5");
                     break;
-                case 2:
+                case ThreatLevelEnum.Critical:
                     logText.Append("9");
                     break;
                 default:
