@@ -129,18 +129,18 @@ namespace SC.Server.Business
                 #region Verify User Existence
                 try
                 {
-                    using (ADHelper obj = new ADHelper(adminDomain, domainAdminName, domainAdminPass))
+                    using (ADHelper adHelper = new ADHelper(adminDomain, domainAdminName, domainAdminPass))
                     {
                         if (!adminInfo.IsADGroup)
                         {
-                            if (!obj.UserExists(adminInfo.UserName, out domainUserName, out userID, out domainUserNameOrGroupName))
+                            if (!adHelper.UserExists(adminInfo.UserName, out domainUserName, out userID, out domainUserNameOrGroupName))
                             {
                                 throw new Exception(string.Format(GlobalStrings.ValidateNotGroupUser_Message, "user name", adminInfo.UserName));
                             }
                         }
                         else
                         {
-                            if (!obj.GroupExists(adminInfo.UserName, domainAdminName, domainAdminPass, adminDomain, out domainUserName, out userID, out domainUserNameOrGroupName))
+                            if (!adHelper.GroupExists(adminInfo.UserName, domainAdminName, domainAdminPass, adminDomain, out domainUserName, out userID, out domainUserNameOrGroupName))
                             {
                                 throw new Exception(string.Format(GlobalStrings.ValidateGroupUser_Message, "group name"));
                             }
@@ -530,9 +530,9 @@ namespace SC.Server.Business
 
                     try
                     {
-                        using (ADHelper obj = new ADHelper(adminDomain, loginName, pasword))
+                        using (ADHelper adHelper = new ADHelper(adminDomain, loginName, pasword))
                         {
-                            if (!obj.ValidateUserAndGetUserInfo(loginName, pasword, out userID, out userGroupIDs))
+                            if (!adHelper.ValidateUserAndGetUserInfo(loginName, pasword, out userID, out userGroupIDs))
                             {
                                 throw new Exception(string.Format(GlobalStrings.ValidateNotGroupUser_Message, "user name", loginName));
                             }
