@@ -417,7 +417,7 @@ namespace SC.Server.Business
             using (new ExecutionLog("Send command."))
             {
                 int clientsCount = clientInfoArray.Length;
-                StringBuilder sbDuplicate = new StringBuilder();
+                StringBuilder sbIndexesToSend = new StringBuilder();
 
                 validClientIDList = new List<Guid>();
                 for (int i = 0; i < clientsCount; i++)
@@ -425,17 +425,17 @@ namespace SC.Server.Business
                     if (!validClientIDList.Contains(clientInfoArray[i].x_ID)
                         && DataAccessHelper.GetCount<CommandTypeEnum, Guid>(commandType, clientInfoArray[i].x_ID, LinqQueries.CompiledQuery_GetCommandInfoCountByCommandTypeAndClientId) == 0)
                     {
-                        sbDuplicate.Append(i);
-                        sbDuplicate.Append(",");
+                        sbIndexesToSend.Append(i);
+                        sbIndexesToSend.Append(",");
                         validClientIDList.Add(clientInfoArray[i].x_ID);
                     }
                 }
 
-                if (sbDuplicate.Length > 0)
+                if (sbIndexesToSend.Length > 0)
                 {
-                    sbDuplicate.Length--;
+                    sbIndexesToSend.Length--;
 
-                    int[] clientsToSend = Array.ConvertAll(sbDuplicate.ToString().Split(new char[] { ',' }), new Converter<string, int>(int.Parse));
+                    int[] clientsToSend = Array.ConvertAll(sbIndexesToSend.ToString().Split(new char[] { ',' }), new Converter<string, int>(int.Parse));
 
                     using (TransactionScope scope = new TransactionScope())
                     {
