@@ -284,15 +284,15 @@ namespace SC.Server.Business
             return info;
         }
 
-        public List<OnlineClientStatisticInfo> GetOnlineClientNumberIn24Hours(DateTime Otime, int count, Guid groupID, bool isContainsChild)
+        public List<OnlineClientStatisticInfo> GetOnlineClientNumberIn24Hours(DateTime endTime, int count, Guid groupID, bool isContainsChild)
         {
-            Logger.Instance.Debug("Get online client number in past 24 hours: {0}", Otime.ToString());
-            DateTime startTime = Otime.AddHours(-count);
+            Logger.Instance.Debug("Get online client number in past 24 hours: {0}", endTime.ToString());
+            DateTime startTime = endTime.AddHours(-count);
 
 
-            if(Otime < SqlDateTime.MinValue.Value)
+            if(endTime < SqlDateTime.MinValue.Value)
             {
-                Otime = SqlDateTime.MinValue.Value;
+                endTime = SqlDateTime.MinValue.Value;
             }
 
             if(startTime < SqlDateTime.MinValue.Value)
@@ -302,10 +302,10 @@ namespace SC.Server.Business
             
             if (groupID == new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1"))
             {
-                return DataAccessHelper.GetList<OnlineClientStatisticInfo, DateTime, DateTime>(startTime, Otime, LinqQueries.CompiledQuery_GetAllClientStatusStatistics);
+                return DataAccessHelper.GetList<OnlineClientStatisticInfo, DateTime, DateTime>(startTime, endTime, LinqQueries.CompiledQuery_GetAllClientStatusStatistics);
             }
 
-            return DataAccessHelper.GetList<OnlineClientStatisticInfo, DateTime, DateTime, Guid, bool, int>(startTime, Otime, groupID, isContainsChild, count, LinqQueries.CompiledQuery_GetClientStatusStatistics);
+            return DataAccessHelper.GetList<OnlineClientStatisticInfo, DateTime, DateTime, Guid, bool, int>(startTime, endTime, groupID, isContainsChild, count, LinqQueries.CompiledQuery_GetClientStatusStatistics);
         }
 
         public SimpleThreatStatisticInfo GetThreatDetectedIn24Hours()
