@@ -300,7 +300,7 @@ namespace SC.Server.Business
                 startTime = SqlDateTime.MinValue.Value;
             }
             
-            if (groupID == new Guid("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1"))
+            if (groupID == LinqQueries.AllClients)
             {
                 return DataAccessHelper.GetList<OnlineClientStatisticInfo, DateTime, DateTime>(startTime, endTime, LinqQueries.CompiledQuery_GetAllClientStatusStatistics);
             }
