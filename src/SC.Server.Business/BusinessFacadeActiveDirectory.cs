@@ -21,7 +21,7 @@ namespace SC.Server.Business
             using (new ExecutionLog(string.Format("Add OU to client group: {0}", ou.Name), LogLevelType.Debug))
             {
                 Guid pid = parent.ID;//Check parent group first.
-                if (pid == Guid.Parse("484C2AD5-9588-44E8-9739-5EF5A515F95F"))
+                if (pid == LinqQueries.UngroupedClients)
                 {
                     throw new Exception(GlobalStrings.GroupCannotCreate_Message);
                 }
@@ -553,8 +553,8 @@ namespace SC.Server.Business
         {
             using (new ExecutionLog(string.Format("Modify client group name: {0}", newGroupName), LogLevelType.Debug))
             {
-                if (renameGroup.ID == Guid.Parse("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1") ||
-                    renameGroup.ID == Guid.Parse("484C2AD5-9588-44E8-9739-5EF5A515F95F"))
+                if (renameGroup.ID == LinqQueries.AllClients ||
+                    renameGroup.ID == LinqQueries.UngroupedClients)
                 {
                     throw new Exception(string.Format(GlobalStrings.DefaultGroupCannotOperation_Message, "modify"));
                 }
@@ -616,8 +616,8 @@ namespace SC.Server.Business
             Guid id = clientGroup.ID;
             using (new ExecutionLog(string.Format("Delete client group: {0}", clientGroup.GroupName), LogLevelType.Debug))
             {
-                if (id == Guid.Parse("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1") ||
-                    id == Guid.Parse("484C2AD5-9588-44E8-9739-5EF5A515F95F"))
+                if (id == LinqQueries.AllClients ||
+                    id == LinqQueries.UngroupedClients)
                 {
                     throw new Exception(string.Format(GlobalStrings.DefaultGroupCannotOperation_Message, "delete"));
                 }

@@ -35,7 +35,7 @@ namespace SC.Server.Business
         {
             using (new ExecutionLog("Move clients to group"))
             {
-                if (clientGroup.ID == Guid.Parse("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1"))
+                if (clientGroup.ID == LinqQueries.AllClients)
                 {
                     throw new Exception(GlobalStrings.AllClientsCannotMove_Message);
                 }
@@ -88,7 +88,7 @@ namespace SC.Server.Business
                     string.Format("Move group [{0}] to group [{1}].", childClientGroup.GroupName,
                                   parentClientGroup.GroupName)))
             {
-                if (childClientGroup.ID == Guid.Parse("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1") || childClientGroup.ID == Guid.Parse("484C2AD5-9588-44E8-9739-5EF5A515F95F"))
+                if (childClientGroup.ID == LinqQueries.AllClients || childClientGroup.ID == LinqQueries.UngroupedClients)
                 {
                     throw new Exception(string.Format(GlobalStrings.DefaultGroupCannotOperation_Message, "move"));
                 }
