@@ -492,7 +492,7 @@ namespace SC.Server.Business
                 Notification notification = Notification.Clone(info);
                 notification.EmailNotification.SmtpServer.Password = new AESEncryption().Encrypt(notification.EmailNotification.SmtpServer.Password);
                 string content = ParseObjectHelper.XMLSerializeObject(notification);
-                if (DataAccessHelper.GetObject<Notification, Guid>(new Guid("7C850A14-CAEB-419E-9188-134B9DD5027A"),
+                if (DataAccessHelper.GetObject<Notification, Guid>(id,
                                                                    LinqQueries.CompiledQuery_GetNotificationInfo) != null)
                 {
                     DataAccessHelper.Update<MiscInfo>(new MiscInfo { ID = id, Content = string.Empty }, misc => misc.Content = content);
