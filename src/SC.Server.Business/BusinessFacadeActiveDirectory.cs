@@ -30,8 +30,8 @@ namespace SC.Server.Business
                 {
                     throw new Exception(GlobalStrings.ParentGroupRemoved_Message);
                 }
-                int? si = DataAccessHelper.GetCount(pid, LinqQueries.CompiledQuery_GetSameLevelGroupCountByPID);
-                int order = si.HasValue ? si.Value + 1 : 1;
+                int? sameLevelGroupCount = DataAccessHelper.GetCount(pid, LinqQueries.CompiledQuery_GetSameLevelGroupCountByPID);
+                int order = sameLevelGroupCount.HasValue ? sameLevelGroupCount.Value + 1 : 1;
                 if (order > 1)
                 {
                     //Check group name
@@ -72,8 +72,8 @@ namespace SC.Server.Business
         private void ImportChildOUToClientGroup(ADDomain domain, string domainAdminName, string domainAdminPass, Guid pid, List<OrganizationUnit> ouList,
             bool isImportComputer, DateTime dt, ref List<ClientInfo> clientList, ref List<ClientGroupInfo> groupList)
         {
-            int num = ouList.Count;
-            for (int i = 0; i < num; i++)
+            int ouCount = ouList.Count;
+            for (int i = 0; i < ouCount; i++)
             {
                 string groupNameLower = ouList[i].Name.ToLower();
                 if (groupNameLower == "All Clients".ToLower() ||
@@ -245,10 +245,10 @@ namespace SC.Server.Business
 
                 if (parentGroup.ClientGroupType == "DOMAIN")
                 {
-                    string sidomain = ClientHostInfo.GetDomain();
+                    string hostDomainName = ClientHostInfo.GetDomain();
                     string netBiosDomainName = ClientHostInfo.GetNetBiosDomain();
                     string groupName = parentGroup.GroupName;
-                    if (string.Compare(groupName, sidomain, true) == 0 ||
+                    if (string.Compare(groupName, hostDomainName, true) == 0 ||
                         string.Compare(groupName, netBiosDomainName, true) == 0)
                     {
                         using (ADHelper adHelper = new ADHelper(groupName, domainAdminName, domainAdminPass))
@@ -259,7 +259,7 @@ namespace SC.Server.Business
                     }
                     else
                     {
-                        using (ADHelper adHelper = new ADHelper(sidomain, domainAdminName, domainAdminPass))
+                        using (ADHelper adHelper = new ADHelper(hostDomainName, domainAdminName, domainAdminPass))
                         {
                             ou = adHelper.GetOUTreeByTrustedDomain(parentGroup.ID, groupName); //Trusted domain
                         }
@@ -326,8 +326,8 @@ namespace SC.Server.Business
             {
                 if (parentGroup.ChildGroupInfo != null)
                 {
-                    int num = parentGroup.ChildGroupInfo.Count;
-                    for (int i = 0; i < num; i++)
+                    int childGroupCount = parentGroup.ChildGroupInfo.Count;
+                    for (int i = 0; i < childGroupCount; i++)
                     {
                         GetOUTreeToSync(domainAdminName, domainAdminPass, parentGroup.ChildGroupInfo[i], dt, ref needRefresh, ref changedClientList, ref changedGroupList);
                     }
@@ -347,8 +347,8 @@ namespace SC.Server.Business
                 changedGroupList.Add(parentGroup);
                 if (clientList != null)
                 {
-                    int num = clientList.Count;
-                    for (int i = 0; i < num; i++)
+                    int clientCount = clientList.Count;
+                    for (int i = 0; i < clientCount; i++)
                     {
                         changedClientList.Add(new ClientInfo() { x_ID = clientList[i].ID, Operation = OperationEnum.DELETE });
                     }
@@ -378,10 +378,10 @@ namespace SC.Server.Business
                 }
 
                 SyncClientInGroup(adDomain, domainAdminName, domainAdminPass, parentGroup, ou, ref needRefresh, ref changedClientList);
-                int num = parentGroup.ChildGroupInfo != null ? parentGroup.ChildGroupInfo.Count : 0;
+                int childGroupCount = parentGroup.ChildGroupInfo != null ? parentGroup.ChildGroupInfo.Count : 0;
                 int ouNum = ou.Children.Count;
                 OrganizationUnit ouFound = null;
-                for (int x = 0; x < num; x++)
+                for (int x = 0; x < childGroupCount; x++)
                 {
                     ouFound = null;
                     for (int y = 0; y < ouNum; y++)
@@ -440,11 +440,11 @@ namespace SC.Server.Business
                     else
                     {
                         needRefresh = true;
-                        ClientGroupInfo x0 = parentGroup.ChildGroupInfo[x];
-                        IList<GuidWrapper> clientList = DeleteClientGroupInfo(x0, false);
-                        Logger.Instance.Debug("Delete client group \"{0}\" succeed", x0.GroupName);
-                        x0.Operation = OperationEnum.DELETE;
-                        changedGroupList.Add(x0);
+                        ClientGroupInfo childGroup = parentGroup.ChildGroupInfo[x];
+                        IList<GuidWrapper> clientList = DeleteClientGroupInfo(childGroup, false);
+                        Logger.Instance.Debug("Delete client group \"{0}\" succeed", childGroup.GroupName);
+                        childGroup.Operation = OperationEnum.DELETE;
+                        changedGroupList.Add(childGroup);
                         if (clientList != null)
                         {
                             int numDelete = clientList.Count;
@@ -462,7 +462,7 @@ namespace SC.Server.Business
                     if (!ou.Children[y].IsVirtualRoot && !ou.Children[y].HasError)
                     {
                         bool isFound = false;
-                        for (int x = 0; x < num; x++)
+                        for (int x = 0; x < childGroupCount; x++)
                         {
                             if (ou.Children[y].Guid == parentGroup.ChildGroupInfo[x].ID)
                             {
