@@ -15,15 +15,15 @@ namespace SC.Server.Business
 		{
 			using (var log = new ExecutionLog("Validate the database."))
 			{
-                const string versionQuery = "select * from tbl_misc where id={0} and content={1}";
+                const string strSql = "select * from tbl_misc where id={0} and content={1}";
 
-                int testSqlConnectionResult = DataAccessHelper.TestConnection<MiscInfo>(connectionString, versionQuery, "266d75cd-f8b8-4f17-8eaa-b953923308a9", dbVersion);
+                int testSqlConnectionResult = DataAccessHelper.TestConnection<MiscInfo>(connectionString, strSql, "266d75cd-f8b8-4f17-8eaa-b953923308a9", dbVersion);
                 if (testSqlConnectionResult == 0)
                 {
                     if (isExternalDB)
                     {
-                        const string boundServerQuery = "select * from tbl_misc where id={0}";
-                        MiscInfo info = DataAccessHelper.ExecuteQuery<MiscInfo>(connectionString, boundServerQuery, "5e0e8047-5a7d-4f1b-a3a4-c797d6fa41cf");
+                        const string strSql2 = "select * from tbl_misc where id={0}";
+                        MiscInfo info = DataAccessHelper.ExecuteQuery<MiscInfo>(connectionString, strSql2, "5e0e8047-5a7d-4f1b-a3a4-c797d6fa41cf");
                         if (info != null)
                         {
                             string boundServerName = info.Content.Trim();
@@ -103,28 +103,28 @@ namespace SC.Server.Business
                 #region
                 if (clientInfoArray != null)
                 {
-                    var clientIDs = new List<Guid>();
-                    var hostNames = new StringBuilder();
+                    var lstGuid = new List<Guid>();
+                    var sb = new StringBuilder();
                     int len = clientInfoArray.Length;
                     for (int index = 0; index < len; index++)
                     {
-                        clientIDs.Add(clientInfoArray[index].x_ID);
+                        lstGuid.Add(clientInfoArray[index].x_ID);
                         if (index < 10)
                         {
-                            hostNames.AppendFormat("{0},", clientInfoArray[index].HostName);
+                            sb.AppendFormat("{0},", clientInfoArray[index].HostName);
                         }
                     }
-                    if (clientIDs.Count > 0)
+                    if (lstGuid.Count > 0)
                     {
-                        DataAccessHelper.DoAction(XElement.Parse(ParseObjectHelper.XMLSerializeObject<IList<Guid>>(clientIDs)), LinqQueries.Operation_BatchDeleteClients);
-                        hostNames.Length--;
+                        DataAccessHelper.DoAction(XElement.Parse(ParseObjectHelper.XMLSerializeObject<IList<Guid>>(lstGuid)), LinqQueries.Operation_BatchDeleteClients);
+                        sb.Length--;
                         if (len > 10)
                         {
-                            hostNames.Append("...");
+                            sb.Append("...");
                         }
                         if (isNeedPrintAdminLog)
                         {
-                            LogAdminEvent(AdminEventCategoryEnum.Client, AdminEventEnum.RemoveClients, (len > 1 ? "Remove clients" : "Remove client") + " [" + hostNames.ToString() + "].");
+                            LogAdminEvent(AdminEventCategoryEnum.Client, AdminEventEnum.RemoveClients, (len > 1 ? "Remove clients" : "Remove client") + " [" + sb.ToString() + "].");
                         }
                     }
                 }
@@ -178,12 +178,12 @@ namespace SC.Server.Business
 			{
                 int clientNumber = 0;
                 int onlineClientNumber = 0;
-                ServerSystemStatusInfo serverInfo;
-                string serverStatus;
+                ServerSystemStatusInfo serviceInfo;
+                string serviceStatus;
 
-                serverStatus = this.GetServerRunningStatus(out serverInfo);
-                string serverInfoXml = ParseObjectHelper.XMLSerializeObject(serverInfo);
-                DataAccessHelper.DoAction(date, clientNumber, onlineClientNumber, serverStatus, XElement.Parse(serverInfoXml), LinqQueries.Operation_DoClientStatistics);
+                serviceStatus = this.GetServerRunningStatus(out serviceInfo);
+                string serverInfo = ParseObjectHelper.XMLSerializeObject(serviceInfo);
+                DataAccessHelper.DoAction(date, clientNumber, onlineClientNumber, serviceStatus, XElement.Parse(serverInfo), LinqQueries.Operation_DoClientStatistics);
 			}
         }
 
