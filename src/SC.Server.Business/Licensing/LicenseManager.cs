@@ -1043,11 +1043,11 @@ namespace SC.Server.Business.Licensing
             {
               loggingService.Debug("Removing License Info for product code {0} after unredeem", model.Installation.Product.Code);
               var curId = productLicense.LicenseInfoID;
-              bool keyadd = IsKeyShareAcrossMultipleProductEntitlements(licInfo);
+              bool isKeyShared = IsKeyShareAcrossMultipleProductEntitlements(licInfo);
               productLicense.LicenseInfo = null;
               productLicense.LicenseInfoID = null;
               localRepository.SaveProductLicenseInfo(productLicense);
-              if (curId.HasValue && !keyadd)
+              if (curId.HasValue && !isKeyShared)
               {
                 localRepository.UpdateLicenseInfo(curId.Value, null);
               }
