@@ -156,7 +156,7 @@ namespace SC.Server.WindowsService
                     HasCommandList.TryAdd(item.Key, false);
 
                     // Group statisitc
-                    var groupID = item.Value.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : item.Value.GroupID.Value;
+                    var groupID = item.Value.GroupID == null ? LinqQueries.UngroupedClients : item.Value.GroupID.Value;
 
                     // delete disable
                     if (item.Value.x_Status != (byte)StatusEnum.Disable)
@@ -364,7 +364,7 @@ namespace SC.Server.WindowsService
                 OnlineClientList.Clear();
                 foreach (var item in ClientList)
                 {
-                    var groupID = item.Value.GroupID == null ? new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F") : item.Value.GroupID.Value;
+                    var groupID = item.Value.GroupID == null ? LinqQueries.UngroupedClients : item.Value.GroupID.Value;
 
                     CommunicationInterval.TryAdd(item.Key, GetClientInterval(item.Value));
                     HasCommandList.TryAdd(item.Key, false);

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using SC.Server.Model;
 using SC.Server.Business;
 using SC.Common;
+using SC.Server.DataAccess;
 
 namespace SC.Server.WindowsService
 {
@@ -261,7 +262,7 @@ namespace SC.Server.WindowsService
                             Guid groupPID;
                             if (Guid.TryParse(deploymentClient.BaseName, out groupPID))
                             {
-                                if ((client.GroupID != null && groupPID == client.GroupID) || groupPID == Guid.Parse("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1"))
+                                if ((client.GroupID != null && groupPID == client.GroupID) || groupPID == LinqQueries.AllClients)
                                 {
                                     flag = true;
                                 }
@@ -321,7 +322,7 @@ namespace SC.Server.WindowsService
                             Guid groupPID;
                             if (Guid.TryParse(deploymentClient.BaseName, out groupPID))
                             {
-                                if ((client.GroupID != null && groupPID == client.GroupID) || groupPID == Guid.Parse("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1"))
+                                if ((client.GroupID != null && groupPID == client.GroupID) || groupPID == LinqQueries.AllClients)
                                 {
                                     flag = false;
                                 }
