@@ -114,16 +114,16 @@ namespace SC.Server.WindowsService
 
             // Exclude offline client
             Int32 count = clientList.Count;
-            List<Guid> dataList = new List<Guid>();
+            List<Guid> clientIDList = new List<Guid>();
             for (Int32 index = count - 1; index >= 0; index--)
             {
                 if (clientList[index].ClientVersion != null)
                 {
-                    dataList.Add(clientList[index].x_ID);
+                    clientIDList.Add(clientList[index].x_ID);
                 }
             }
 
-            ClientCache.Current.ResetClientPolicyID(dataList, policyID, policyVersion, isFilter);
+            ClientCache.Current.ResetClientPolicyID(clientIDList, policyID, policyVersion, isFilter);
         }
 
         public void RemovePolicyFromCache(Guid policyID)
@@ -210,14 +210,14 @@ namespace SC.Server.WindowsService
         // Check whether client matches policy
         private Boolean FilterClient(ClientInfo client, PolicyInfo policy)
         {
-            Boolean? flag = null;
+            Boolean? isMatch = null;
 
             if (policy.PolicyDeployment.IsAllClients)
             {
-                flag = true;
+                isMatch = true;
             }
 
-            if (flag == null && policy.PolicyDeployment.ClientList != null && policy.PolicyDeployment.ClientList.Count > 0)
+            if (isMatch == null && policy.PolicyDeployment.ClientList != null && policy.PolicyDeployment.ClientList.Count > 0)
             {
                 foreach (DeploymentClientInfo deploymentClient in policy.PolicyDeployment.ClientList)
                 {
@@ -227,14 +227,14 @@ namespace SC.Server.WindowsService
                             // Check IPRange
                             if (!String.IsNullOrEmpty(client.IPAddress) && Utility.CompareIP(deploymentClient.BaseName, client.IPAddress) >= 0 && Utility.CompareIP(client.IPAddress, deploymentClient.ExtensionName) >= 0)
                             {
-                                flag = true;
+                                isMatch = true;
                             }
                             break;
                         case DeploymentClientEnum.IP:
                             // Check IP
                             if (client.IPAddress == deploymentClient.BaseName && client.SubnetMask == deploymentClient.ExtensionName)
                             {
-                                flag = true;
+                                isMatch = true;
                             }
                             break;
                         case DeploymentClientEnum.Hostname:
@@ -244,7 +244,7 @@ namespace SC.Server.WindowsService
                             hostName = "^" + hostName + "$";
                             if (Regex.IsMatch(client.HostName, hostName, RegexOptions.IgnoreCase))
                             {
-                                flag = true;
+                                isMatch = true;
                             }
                             break;
                         case DeploymentClientEnum.Domain:
@@ -254,7 +254,7 @@ namespace SC.Server.WindowsService
                             domain = "^" + domain + "$";
                             if (Regex.IsMatch(client.Domain, domain, RegexOptions.IgnoreCase))
                             {
-                                flag = true;
+                                isMatch = true;
                             }
                             break;
                         case DeploymentClientEnum.Group:
@@ -264,12 +264,12 @@ namespace SC.Server.WindowsService
                             {
                                 if ((client.GroupID != null && groupPID == client.GroupID) || groupPID == LinqQueries.AllClients)
                                 {
-                                    flag = true;
+                                    isMatch = true;
                                 }
                             }
                             break;
                     }
-                    if (flag != null && (Boolean)flag)
+                    if (isMatch != null && (Boolean)isMatch)
                     {
                         break;
                     }
@@ -287,14 +287,14 @@ namespace SC.Server.WindowsService
                             // Check IPRange
                             if (!String.IsNullOrEmpty(client.IPAddress) && Utility.CompareIP(deploymentClient.BaseName, client.IPAddress) >= 0 && Utility.CompareIP(client.IPAddress, deploymentClient.ExtensionName) >= 0)
                             {
-                                flag = false;
+                                isMatch = false;
                             }
                             break;
                         case DeploymentClientEnum.IP:
                             // Check IP
                             if (client.IPAddress == deploymentClient.BaseName && client.SubnetMask == deploymentClient.ExtensionName)
                             {
-                                flag = false;
+                                isMatch = false;
                             }
                             break;
                         case DeploymentClientEnum.Hostname:
@@ -304,7 +304,7 @@ namespace SC.Server.WindowsService
                             hostName = "^" + hostName + "$";
                             if (Regex.IsMatch(client.HostName, hostName, RegexOptions.IgnoreCase))
                             {
-                                flag = false;
+                                isMatch = false;
                             }
                             break;
                         case DeploymentClientEnum.Domain:
@@ -314,7 +314,7 @@ namespace SC.Server.WindowsService
                             domain = "^" + domain + "$";
                             if (Regex.IsMatch(client.Domain, domain, RegexOptions.IgnoreCase))
                             {
-                                flag = false;
+                                isMatch = false;
                             }
                             break;
                         case DeploymentClientEnum.Group:
@@ -324,21 +324,21 @@ namespace SC.Server.WindowsService
                             {
                                 if ((client.GroupID != null && groupPID == client.GroupID) || groupPID == LinqQueries.AllClients)
                                 {
-                                    flag = false;
+                                    isMatch = false;
                                 }
                             }
                             break;
                     }
-                    if (flag != null && !(Boolean)flag)
+                    if (isMatch != null && !(Boolean)isMatch)
                     {
                         break;
                     }
                 }
             }
 
-            if (flag != null)
+            if (isMatch != null)
             {
-                return (Boolean)flag;
+                return (Boolean)isMatch;
             }
             else
             {
