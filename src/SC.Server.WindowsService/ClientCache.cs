@@ -452,7 +452,7 @@ namespace SC.Server.WindowsService
                 var thisClient = ClientList.Where(w => w.Key == clientID).FirstOrDefault().Value;
                 var lastSeen = ClientLastAccessList.Where(w => w.ClientID == clientID).FirstOrDefault();
 
-                int clientTime = GetClientInterval(thisClient);
+                int clientInterval = GetClientInterval(thisClient);
                 if (lastSeen == null)
                 {
                     Logger.Instance.Trace(string.Format("Adding client {0} to last access list", thisClient.HostName));
@@ -460,7 +460,7 @@ namespace SC.Server.WindowsService
                                         {
                                             ClientID = clientID,
                                             LastSeen = serverTime,
-                                            NextExpectedCheckIn = DateTime.Now.AddMinutes(clientTime)
+                                            NextExpectedCheckIn = DateTime.Now.AddMinutes(clientInterval)
                                         };
                     ClientLastAccessList.Add(Facade.AddClientLastSeen(newClient));
                 }
@@ -468,7 +468,7 @@ namespace SC.Server.WindowsService
                 {
                     Logger.Instance.Trace(string.Format("Updating client {0}", thisClient.HostName));
                     lastSeen.LastSeen = serverTime;
-                    lastSeen.NextExpectedCheckIn = DateTime.Now.AddMinutes(clientTime);
+                    lastSeen.NextExpectedCheckIn = DateTime.Now.AddMinutes(clientInterval);
                     Facade.UpdateClientLastSeen(lastSeen);
                 }
             }
@@ -605,14 +605,14 @@ namespace SC.Server.WindowsService
         /// Set client version
         /// </summary>
         /// <param name="clientID"></param>
-        public void SetMBAEVersion(Guid clientID, string mabeVersion)
+        public void SetMBAEVersion(Guid clientID, string mbaeVersion)
         {
             if (!ClientList.ContainsKey(clientID))
             {
                 throw new Exception(string.Format(GlobalStrings.ClientNotExist_Message, clientID.ToString()));
             }
 
-            ClientList[clientID].MbaeVersion = mabeVersion;
+            ClientList[clientID].MbaeVersion = mbaeVersion;
         }
 
         /// <summary>
@@ -774,13 +774,13 @@ namespace SC.Server.WindowsService
                     var oldStatus = (StatusEnum)oldValue.x_Status;
                     var newStatus = (StatusEnum)client.x_Status;
                     var oldGroupID = oldValue.GroupID.Value;
-                    var newGroudID = client.GroupID.Value;
+                    var newGroupID = client.GroupID.Value;
 
-                    if (newGroudID == oldGroupID)
+                    if (newGroupID == oldGroupID)
                     {
                         if (oldStatus == StatusEnum.Disable && newStatus != StatusEnum.Disable)
                         {
-                            TotalClientList.AddOrUpdate(newGroudID, 1, (key, oldValue1) => oldValue1 + 1);
+                            TotalClientList.AddOrUpdate(newGroupID, 1, (key, oldValue1) => oldValue1 + 1);
                         }
                         else if (oldStatus != StatusEnum.Disable && newStatus == StatusEnum.Disable && TotalClientList.ContainsKey(oldGroupID) && TotalClientList[oldGroupID] > 0)
                         {
@@ -788,7 +788,7 @@ namespace SC.Server.WindowsService
                         }
                         if (oldStatus == StatusEnum.Offline && newStatus != StatusEnum.Offline)
                         {
-                            OnlineClientList.AddOrUpdate(newGroudID, 1, (key, oldValue1) => oldValue1 + 1);
+                            OnlineClientList.AddOrUpdate(newGroupID, 1, (key, oldValue1) => oldValue1 + 1);
                         }
                         else if (oldStatus != StatusEnum.Offline && newStatus == StatusEnum.Offline && OnlineClientList.ContainsKey(oldGroupID) && OnlineClientList[oldGroupID] > 0)
                         {
@@ -803,7 +803,7 @@ namespace SC.Server.WindowsService
                         }
                         if (newStatus != StatusEnum.Disable )
                         {
-                            TotalClientList.AddOrUpdate(newGroudID, 1, (key, oldValue1) => oldValue1 + 1);
+                            TotalClientList.AddOrUpdate(newGroupID, 1, (key, oldValue1) => oldValue1 + 1);
                         }
                         if (oldStatus != StatusEnum.Offline && OnlineClientList.ContainsKey(oldGroupID) && OnlineClientList[oldGroupID] > 0)
                         {
@@ -811,7 +811,7 @@ namespace SC.Server.WindowsService
                         }
                         if (newStatus != StatusEnum.Offline)
                         {
-                            OnlineClientList.AddOrUpdate(newGroudID, 1, (key, oldValue1) => oldValue1 + 1);
+                            OnlineClientList.AddOrUpdate(newGroupID, 1, (key, oldValue1) => oldValue1 + 1);
                         }
                     }
 
@@ -975,7 +975,7 @@ namespace SC.Server.WindowsService
             var onlinedClientStatistics = ClientList.Where(client => client.Value.x_Status == (byte)StatusEnum.Online).
                                      GroupBy(client => client.Value.GroupID).
                                      Select(g => new SimpleStatisticInfo { Name = g.Key.ToString(), Number = g.Count() }).ToList();
-            var scanClientStatisti = ClientList.Where(client => client.Value.x_Status == (byte)StatusEnum.Scanning).
+            var scanClientStatistics = ClientList.Where(client => client.Value.x_Status == (byte)StatusEnum.Scanning).
                                      GroupBy(client => client.Value.GroupID).
                                      Select(g => new SimpleStatisticInfo { Name = g.Key.ToString(), Number = g.Count() }).ToList();
 
@@ -998,12 +998,12 @@ namespace SC.Server.WindowsService
             foreach (var groupID in groupIDList)
             {
                 // online and total count
-                var ool = onlinedClientStatistics.Find(inf => inf.Name == groupID.ToString());
+                var online = onlinedClientStatistics.Find(inf => inf.Name == groupID.ToString());
                 var off = offlinedClientStatistics.Find(inf => inf.Name == groupID.ToString());
-                var scan = scanClientStatisti.Find(inf => inf.Name == groupID.ToString());
+                var scan = scanClientStatistics.Find(inf => inf.Name == groupID.ToString());
                 var scanNumber = scan == null ? 0 : scan.Number;
                 var offlineNumber = off == null ? 0 : off.Number;
-                onlineNumber = (ool == null ? 0 : ool.Number) + scanNumber;
+                onlineNumber = (online == null ? 0 : online.Number) + scanNumber;
                 totalNumber = offlineNumber + onlineNumber;
                 
                 lock (syncRoot)
