@@ -479,18 +479,18 @@ namespace SC.Server.Business
             }
         }
 
-        public void ResetPolicyPriority(Dictionary<Guid, int> newPolivyPriority, bool needLog = true)
+        public void ResetPolicyPriority(Dictionary<Guid, int> newPolicyPriority, bool needLog = true)
         {
-            if (newPolivyPriority == null || newPolivyPriority.Count == 0)
+            if (newPolicyPriority == null || newPolicyPriority.Count == 0)
             {
                 return;
             }
             using (ExecutionLog log = new ExecutionLog("Reset policy priority."))
             {
                 List<PolicyEntity> updateList = new List<PolicyEntity>();
-                foreach (Guid policyId in newPolivyPriority.Keys)
+                foreach (Guid policyId in newPolicyPriority.Keys)
                 {
-                    updateList.Add(new PolicyEntity { ID = policyId, Priority = newPolivyPriority[policyId] + 1 });
+                    updateList.Add(new PolicyEntity { ID = policyId, Priority = newPolicyPriority[policyId] + 1 });
                 }
 
                 DataAccessHelper.UpdateList(updateList,
