@@ -56,14 +56,12 @@ namespace SC.Server.Business
                         if (Logger.Instance.IsDebugEnabled)
                         {
                             Logger.Instance.Debug("Below is the information in the clientInfo object");
-                            Guid tempClientId = clientInfo.x_ID;
                             Logger.Instance.Debug("ID: " + clientInfo.x_ID);
                             Logger.Instance.Debug("\tName: " + clientInfo.HostName + "\n" +
                                                   "\tIP: " + clientInfo.IPAddress + "\n" +
                                                   "\tMac: " + clientInfo.MacAddress + "\n");
 
                             Logger.Instance.Debug("Below is the information in the findClient object");
-                            tempClientId = findClient.x_ID;
                             Logger.Instance.Debug("ID: " + findClient.x_ID);
                             Logger.Instance.Debug("\tName: " + findClient.HostName + "\n" +
                                                   "\tIP: " + findClient.IPAddress + "\n" +
@@ -136,14 +134,12 @@ namespace SC.Server.Business
                     {
                         Logger.Instance.Debug("Client exists, let's update!");
                         Logger.Instance.Debug("Below is the information in the clientInfo object");
-                        Guid tempClientId = clientInfo.x_ID;
                         Logger.Instance.Debug("ID: " + clientInfo.x_ID);
                         Logger.Instance.Debug("\tName: " + clientInfo.HostName + "\n" +
                                               "\tIP: " + clientInfo.IPAddress + "\n" +
                                               "\tMac: " + clientInfo.MacAddress + "\n");
 
                         Logger.Instance.Debug("Below is the information in the findClient object");
-                        tempClientId = findClient.x_ID;
                         Logger.Instance.Debug("ID: " + findClient.x_ID);
                         Logger.Instance.Debug("\tName: " + findClient.HostName + "\n" +
                                               "\tIP: " + findClient.IPAddress + "\n" +
@@ -173,7 +169,6 @@ namespace SC.Server.Business
                     else
                     {
                         Logger.Instance.Debug("New client, let's add it!");
-                        Guid tempClientId = clientInfo.x_ID;
                         Logger.Instance.Debug("ID: " + clientInfo.x_ID);
                         Logger.Instance.Debug("Name: " + clientInfo.HostName + "IP: " + clientInfo.IPAddress + "Mac: " + clientInfo.MacAddress);
 
