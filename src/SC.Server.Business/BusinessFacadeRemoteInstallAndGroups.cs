@@ -169,7 +169,7 @@ namespace SC.Server.Business
                 string domain = clientInfo.Domain;
                 string ip = clientInfo.IPAddress;
                 string coreclientVersion = clientInfo.SolsalixVersion;
-                string cyretorVersion = clientInfo.CyretorVersion;
+                string mbaeVersion = clientInfo.CyretorVersion;
                 string sccommVersion = clientInfo.ManagedClientVersion;
                 string serverAddress = clientInfo.ServerAddress;
                 bool clientInstalled = clientInfo.IsManagedClient;
@@ -220,7 +220,7 @@ namespace SC.Server.Business
                         updateClient.Domain = domain;
                         updateClient.IPAddress = ip;
                         updateClient.SolsalixVersion = coreclientVersion;
-                        updateClient.CyretorVersion = cyretorVersion;
+                        updateClient.CyretorVersion = mbaeVersion;
                         updateClient.ManagedClientVersion = sccommVersion;
                         updateClient.ServerAddress = serverAddress;
                         updateClient.IsManagedClient = clientInstalled;
