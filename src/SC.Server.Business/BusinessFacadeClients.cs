@@ -180,7 +180,7 @@ namespace SC.Server.Business
                         if (clientInfo.GroupID == null || !GroupExists((Guid)clientInfo.GroupID, out tempGroup)
                             || tempGroup.ClientGroupType == "DOMAIN" || tempGroup.ClientGroupType == "OU")
                         {
-                            clientInfo.GroupID = Guid.Parse("484C2AD5-9588-44E8-9739-5EF5A515F95F");  //Unassigned
+                            clientInfo.GroupID = LinqQueries.UngroupedClients;  //Unassigned
                         }
 
                         isNewClient = true;
@@ -282,7 +282,7 @@ namespace SC.Server.Business
 
                 if (filter.GroupID.HasValue)
                 {
-                    if ((Guid)filter.GroupID != Guid.Parse("00B9C1A1-41D3-4BD9-90CF-4F06498EF0C1"))
+                    if ((Guid)filter.GroupID != LinqQueries.AllClients)
                         criteriaCount++;
                 }
             }

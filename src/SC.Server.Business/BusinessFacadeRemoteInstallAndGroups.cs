@@ -673,7 +673,7 @@ namespace SC.Server.Business
         {
             using (new ExecutionLog(string.Format("Create client group: {0}", clientGroupInfo.GroupName), LogLevelType.Debug))
             {
-                if (clientGroupInfo.PID == new Guid("484C2AD5-9588-44E8-9739-5EF5A515F95F"))
+                if (clientGroupInfo.PID == LinqQueries.UngroupedClients)
                 {
                     throw new Exception(GlobalStrings.GroupCannotCreate_Message);
                 }
