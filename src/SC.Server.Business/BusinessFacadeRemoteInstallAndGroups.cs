@@ -168,8 +168,8 @@ namespace SC.Server.Business
                 string hostName = clientInfo.HostName;
                 string domain = clientInfo.Domain;
                 string ip = clientInfo.IPAddress;
-                string coreclientVersion = clientInfo.SolsalixVersion;
-                string mbaeVersion = clientInfo.CyretorVersion;
+                string coreclientVersion = clientInfo.MbamVersion;
+                string mbaeVersion = clientInfo.MbaeVersion;
                 string sccommVersion = clientInfo.ManagedClientVersion;
                 string serverAddress = clientInfo.ServerAddress;
                 bool clientInstalled = clientInfo.IsManagedClient;
@@ -179,8 +179,8 @@ namespace SC.Server.Business
 
                 RemoteInstallClientInfo filter = new RemoteInstallClientInfo();
                 filter.ID = clientInfo.ID;
-                filter.SolsalixVersion = "0";
-                filter.CyretorVersion = "0";
+                filter.MbamVersion = "0";
+                filter.MbaeVersion = "0";
                 filter.ManagedClientVersion = "0";
                 filter.ServerAddress = " ";
                 filter.IsManagedClient = !clientInstalled;
@@ -219,8 +219,8 @@ namespace SC.Server.Business
                         updateClient.HostName = hostName;
                         updateClient.Domain = domain;
                         updateClient.IPAddress = ip;
-                        updateClient.SolsalixVersion = coreclientVersion;
-                        updateClient.CyretorVersion = mbaeVersion;
+                        updateClient.MbamVersion = coreclientVersion;
+                        updateClient.MbaeVersion = mbaeVersion;
                         updateClient.ManagedClientVersion = sccommVersion;
                         updateClient.ServerAddress = serverAddress;
                         updateClient.IsManagedClient = clientInstalled;

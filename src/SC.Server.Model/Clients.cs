@@ -86,8 +86,6 @@ namespace SC.Server.Model
         public string HostName { get; set; }
         public string Domain { get; set; }
         public string IPAddress { get; set; }
-        public string SolsalixVersion { get; set; }
-        public string CyretorVersion { get; set; }
         public string MbamVersion { get; set; }
         public string MbaeVersion { get; set; }
         public string ManagedClientVersion { get; set; }
