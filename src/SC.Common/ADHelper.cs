@@ -15,7 +15,7 @@ namespace SC.Common
     /// </summary>
     public class ADHelper : IDisposable
     {
-        private const int ServerNotOperational = unchecked((int)0x8007203A);
+        public const int ServerNotOperational = unchecked((int)0x8007203A);
         private const int InvalidCredentials = 49;
 
         private string server;

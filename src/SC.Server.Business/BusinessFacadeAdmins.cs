@@ -149,7 +149,7 @@ namespace SC.Server.Business
                 }
                 catch (System.Runtime.InteropServices.COMException e)
                 {
-                    if (e.ErrorCode == -2147016646)
+                    if (e.ErrorCode == ADHelper.ServerNotOperational)
                     {
                         throw new Exception(string.Format(GlobalStrings.ValidateNotGroupUser_Message, "domain name", adminDomain), e);
                     }
@@ -541,7 +541,7 @@ namespace SC.Server.Business
                     }
                     catch (System.Runtime.InteropServices.COMException e)
                     {
-                        if (e.ErrorCode == -2147016646)
+                        if (e.ErrorCode == ADHelper.ServerNotOperational)
                         {
                             throw new Exception(string.Format(GlobalStrings.ValidateNotGroupUser_Message, "domain name", adminDomain), e);
                         }

@@ -53,7 +53,7 @@ namespace SC.Server.Business
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
-                if (ex.ErrorCode == -2147016646) //0x8007203A
+                if (ex.ErrorCode == ADHelper.ServerNotOperational) //0x8007203A
                 {
                     throw new Exception(string.Format(GlobalStrings.ValidateNotGroupUser_Message, "domain name", domain), ex);
                 }
